@@ -5,3 +5,11 @@ public sealed record ScanSetupArgs(bool? Enabled, int? Port, bool? AllowAnonymou
 
 /// <summary>스캔 문서를 TargetPath 로 꺼낸다. Mine 은 내게 온 문서, Keep 이면 있는 파일을 덮지 않는다.</summary>
 public sealed record ScanOpenArgs(string Id, string TargetPath, bool Mine, bool Keep);
+
+/// <summary>스캔 문서 하나 — Mine 이면 내게 온 문서.</summary>
+public sealed record ScanItemArgs(string Id, bool Mine);
+
+/// <summary>스캔 문서를 맡길 사람. null 이면 맡김을 푼다.</summary>
+public sealed record ScanAssignArgs(string Id, string? Assignee);
+
+public sealed record ScanRulesArgs(List<ScanRule>? Rules);

@@ -45,6 +45,7 @@ public sealed partial class PipeServer : BackgroundService
         // that calls it twice does the work twice.
         string CallerSidOf()
         {
+            if (!OperatingSystem.IsWindows()) return UnixCaller(pipe).Sid;
             string sid = "";
             pipe.RunAsClient(() =>
             {
@@ -60,6 +61,7 @@ public sealed partial class PipeServer : BackgroundService
         // caller sees when both fail.
         bool CallerIsAdmin()
         {
+            if (!OperatingSystem.IsWindows()) return UnixCaller(pipe).Admin;
             var admin = false;
             pipe.RunAsClient(() =>
             {
@@ -375,7 +377,7 @@ public sealed partial class PipeServer : BackgroundService
                     // is missing from policy, they are dropped and only network hits are returned.
                     var me = company.Policy?.Devices.FirstOrDefault(d => d.DeviceId == company.File.DeviceId);
                     if (me is not null)
-                        view = view with { Hits = [.. spaceHits.Select(hit => hit with { PcName = me.Name, Owner = me.UserName }), .. view.Hits] };
+                        view = view with { Hits = [.. spaceHits.Select(hit => StampDevice(hit, me)), .. view.Hits] };
                 }
                 return Data(view);
             }
@@ -431,7 +433,7 @@ public sealed partial class PipeServer : BackgroundService
                     return await BackgroundAsync(async job =>
                     {
                         await using (opened)
-                            return await SendAsync(args, text, room, to, Path.GetFileName(args.FilePath), opened.Length, opened, self, job.Token);
+                            return await SendFileAsync(job, args, opened, text, room!, to!, self);
                     });
                 }
                 // The empty-text check comes after the file branch, so a file may be sent with no
@@ -566,9 +568,7 @@ public sealed partial class PipeServer : BackgroundService
                 // The stream factory records the version when the transfer calls it.
                 var transferId = transfers.StartSpaceFile(Path.GetFileName(args.Path), "공용 공간", args.TargetPath, args.OpenWhenDone, target, async () =>
                 {
-                    var (stream, current) = await space.DownloadAsync(args.Path);
-                    version = current;
-                    return (stream, current);
+                    return await OpenSpaceAsync(args.Path, current => version = current);
                 });
                 // Polls up to 50 times at 100 ms, about 5 seconds, for a version. If the download
                 // has not started by then, version is returned as 0.
@@ -582,14 +582,13 @@ public sealed partial class PipeServer : BackgroundService
                 if (space.NotAllowed() is { } why) return Fail(why);
                 // The source is opened as the client with read-write sharing, so a file another
                 // program is writing can still be uploaded.
-                var opened = OpenAsClient(args.SourcePath);
+                var opened = OpenAsClient(args.LocalPath);
                 if (opened is null) return Fail("올릴 파일을 열 수 없습니다. 다른 프로그램에서 쓰는 중인지 확인해 주세요.");
                 return await BackgroundAsync(async job =>
                 {
                     // The stream is disposed after UploadAsync ends, whether it succeeds or fails.
                     await using (opened)
-                        await space.UploadAsync(args, opened, job.Token);
-                    return Data(new { ok = true });
+                        return await UploadSpaceAsync(job, args, opened);
                 });
             }
             case "space-lock":
@@ -791,7 +790,7 @@ public sealed partial class PipeServer : BackgroundService
                     return Fail($"‘{bad}’ 파일을 열 수 없습니다.");
                 }
                 // The opened streams go to RequestAsync inside a background job.
-                return await BackgroundAsync(async job => Data(await usb.RequestAsync(reason, streams, job.Token)));
+                return await BackgroundAsync(job => RequestUsbAsync(job, streams, reason));
             }
             case "usb-decide":
             {
@@ -808,7 +807,7 @@ public sealed partial class PipeServer : BackgroundService
                 var opened = new Dictionary<string, FileStream>(StringComparer.OrdinalIgnoreCase);
                 pipe.RunAsClient(() =>
                 {
-                    foreach (var path in args.Files ?? new List<string>())
+                    foreach (var path in usb.PathsOf(args.Id))
                     {
                         // Files that cannot be opened are skipped silently, and only the ones that
                         // opened are passed to CopyAsync.
@@ -816,7 +815,7 @@ public sealed partial class PipeServer : BackgroundService
                         catch (Exception exc) when (exc is IOException or UnauthorizedAccessException) { }
                     }
                 });
-                return await BackgroundAsync(async job => Data(await usb.CopyAsync(args, opened, job.Token)));
+                return await BackgroundAsync(job => CopyUsbAsync(job, args, opened));
             }
             case "scan":
                 // The view's detail depends on the caller's Windows admin role.
@@ -915,8 +914,8 @@ public sealed partial class PipeServer : BackgroundService
                 var enabled = company.State == CompanyState.InCompany && company.Rules.WorkLog && company.PaidFeature() is null;
                 if (enabled)
                 {
-                    var account = "";
-                    pipe.RunAsClient(() =>
+                    var account = OperatingSystem.IsWindows() ? "" : UnixCaller(pipe).Sid[5..];
+                    if (OperatingSystem.IsWindows()) pipe.RunAsClient(() =>
                     {
                         using var id = WindowsIdentity.GetCurrent(TokenAccessLevels.Query);
                         account = id.Name;
@@ -1060,7 +1059,7 @@ public sealed partial class PipeServer : BackgroundService
                 var (target, path) = OpenDrillTarget(pipe, args.TargetFolder, drillPlan.RestoreRel);
                 // The acting user is captured before the background job starts.
                 var by = Me();
-                return await BackgroundAsync(async job => Data(await externalBackup.DrillAsync(drillPlan, target, path, by, job.Token)));
+                return await BackgroundAsync(job => RunExternalDrillAsync(job, drillPlan, target!, path!, by));
             }
             case "backup-drill":
             {
@@ -1077,7 +1076,7 @@ public sealed partial class PipeServer : BackgroundService
                 // Restore may be null, and then a null relative path is passed to OpenDrillTarget.
                 var (target, path) = OpenDrillTarget(pipe, args.TargetFolder, drillPlan.Restore?.Rel);
                 var by = Me();
-                return await BackgroundAsync(async job => Data(await backup.DrillAsync(drillPlan, target, path, by, job.Token)));
+                return await BackgroundAsync(job => RunPeerDrillAsync(job, drillPlan, target!, path!, by));
             }
             case "printers":
                 // Combines remote jobs this PC sent with jobs on its own shared printers. The
@@ -1215,10 +1214,10 @@ public sealed partial class PipeServer : BackgroundService
                     .ToDictionary(g => g.Key, g => g.Last());
                 // Every evidence item needs a mark. The titles of unmarked items are listed in the
                 // message.
-                var missing = evidence.Items.Where(i => !marks.ContainsKey(i.Key)).Select(i => i.Title).ToList();
+                var missing = evidence.Items.Where(i => IsUnchecked(i, marks)).Select(i => i.Title).ToList();
                 if (missing.Count > 0) return Fail("확인하지 않은 항목이 있습니다: " + string.Join(", ", missing));
                 // Items follow the evidence order, each with its mark's result and note.
-                var items = evidence.Items.Select(i => new PlanCheckItem(i.Key, i.Title, marks[i.Key].Ok, marks[i.Key].Note)).ToList();
+                var items = evidence.Items.Select(i => ToCheckedItem(i, marks)).ToList();
                 var check = plan.AddCheck(period, args.Checker, items, args.Note);
                 var me = company.Policy.Devices.First(p => p.DeviceId == company.File.DeviceId);
                 // The completed check, with its checker and number of findings, is written to this

@@ -1,4 +1,5 @@
 using Syvenia.Core;
+using ValtaLio.Config;
 using ValtaLio.Net;
 
 namespace ValtaLio;

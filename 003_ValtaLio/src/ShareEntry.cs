@@ -12,4 +12,9 @@ public sealed class ShareEntry
     /// Compared with the current path to detect moves and renames.
     /// </summary>
     public string Path { get; set; } = "";          // 변동 감지용 원본 경로
+    /// <summary>공유를 추가한 사람. 끄기와 공개 범위 바꾸기는 이 사람(또는 관리자)만.</summary>
+    public string? OwnerSid { get; set; }
+    /// <summary>Selected 일 때만 채운다: 볼 수 있는 PC(device id)와 팀(team id).</summary>
+    public List<string>? AllowedDevices { get; set; }
+    public List<string>? AllowedTeams { get; set; }
 }

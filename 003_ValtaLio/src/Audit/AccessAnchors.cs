@@ -61,21 +61,19 @@ public sealed class AccessAnchors : BackgroundService
                 {
                     try
                     {
-                        using var req = PeerNetwork.Attest(new(HttpMethod.Post, $"{PeerNetwork.UrlOf(d.DeviceId)}/anchor"),
-                            PeerNetwork.MethodPath("POST", "/anchor"));
                         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                         cts.CancelAfter(TimeSpan.FromSeconds(90));   // 큰 기록을 구름 파일에 안전하게 쓰는 동안 기다린다
-                        using var res = await PeerNetwork.Http.SendAsync(req, cts.Token);
+                        using var res = await _peers.PeerRequestAsync(d.DeviceId, HttpMethod.Post, "/p2p/access-anchor", null, cts.Token);
                         if (!res.IsSuccessStatusCode) return;
                         var tip = await res.Content.ReadFromJsonAsync<AccessTipWire>(cancellationToken: cts.Token);
                         if (tip is null || tip.TipId == 0 || !tip.Intact) return;
                         if (anchors.TryGetValue(d.DeviceId, out var old) && old.Id >= tip.TipId && old.Hash != tip.TipHash)
-                            _log.LogWarning("접근 기록 기준점이 바뀌었다 — {User}의 옛 기준점은 #{Id} 높이였는데 이제 그 행이 다르다", d.DisplayName, old.Id);
+                            _log.LogWarning("접근 기록 기준점이 바뀌었다 — {User}의 옛 기준점은 #{Id} 높이였는데 이제 그 행이 다르다", d.UserName, old.Id);
                         anchors[d.DeviceId] = new Anchor(tip.TipId, tip.TipHash, DateTimeOffset.UtcNow);
                         found++;
                     }
                     catch (Exception ex) when (ex is not OperationCanceledException)
-                    { _log.LogDebug(ex, "{User}의 접근 기록 기준점을 받지 못했다", d.DisplayName); }
+                    { _log.LogDebug(ex, "{User}의 접근 기록 기준점을 받지 못했다", d.UserName); }
                 }));
             JsonFile.Save(_path, anchors);
             return found;

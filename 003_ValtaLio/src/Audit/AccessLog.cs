@@ -72,7 +72,7 @@ public sealed class AccessLog
         c.Open(); return c;
     }
 
-    public void Add(string deviceId, string userName, string action, string target, long size)
+    public void Add(string deviceId, string userName, string action, string target, long size = 0)
     {
         lock (_gate)
         {

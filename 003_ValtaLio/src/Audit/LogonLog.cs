@@ -238,15 +238,15 @@ public sealed class LogonLog(CompanyStore company, PeerNetwork peers, ILogger<Lo
 
         return id switch
         {
-            4624 when type == 7                 => new LogonEvent(at, "unlock", account, MethodText(type)),
+            4624 when type == 7                 => new LogonEvent(at, "unlock", account, MethodText(type), null, null),
             4624 when type is 2 or 10 or 11     => new LogonEvent(at, "logon", account, MethodText(type),
-                                                                  type == 10 ? Remote(G("IpAddress")) : null),
-            4634 when type is 2 or 10 or 11     => new LogonEvent(at, "logoff", account, MethodText(type)),
-            4647                                => new LogonEvent(at, "logoff", account),
+                                                                  type == 10 ? Remote(G("IpAddress")) : null, null),
+            4634 when type is 2 or 10 or 11     => new LogonEvent(at, "logoff", account, MethodText(type), null, null),
+            4647                                => new LogonEvent(at, "logoff", account, null, null, null),
             4625                                => new LogonEvent(at, "fail", account, type > 0 ? MethodText(type) : null,
                                                                   Remote(G("IpAddress")), ReasonText(G("Status"), G("SubStatus"))),
-            4800                                => new LogonEvent(at, "lock", account),
-            4801                                => new LogonEvent(at, "unlock", account),
+            4800                                => new LogonEvent(at, "lock", account, null, null, null),
+            4801                                => new LogonEvent(at, "unlock", account, null, null, null),
             _                                   => null, //  4634 of a service, a scheduled job and the like.
         };
     }

@@ -471,7 +471,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
                 {
                     // No retry on the inventory request. A failure lands in the catch below and
                     // skips this holder for the pass.
-                    using var inv = await peers.PeerRequestAsync(h.DeviceId, HttpMethod.Get, "/p2p/backup/ids", cancel: ct, retry: false);
+                    using var inv = await peers.PeerRequestAsync(h.DeviceId, HttpMethod.Get, "/p2p/backup/ids", null, ct);
                     inv.EnsureSuccessStatusCode();
                     var wire = await inv.Content.ReadFromJsonAsync<BackupIdsWire>(Signing.Json, ct);
                     // A null body is treated as holding nothing, so every file is uploaded.
@@ -976,7 +976,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
     {
         _restoreStatus = "백업 목록을 받는 중…";
         // Retries are allowed here, unlike the upload requests.
-        using var man = await peers.PeerRequestAsync(holder, HttpMethod.Get, $"/p2p/backup/manifest?owner={owner}", cancel: ct, retry: true);
+        using var man = await peers.PeerRequestAsync(holder, HttpMethod.Get, $"/p2p/backup/manifest?owner={owner}", null, ct);
         if (!man.IsSuccessStatusCode)
         {
             throw new IOException(await PeerNetwork.ErrorText(man, ct));
@@ -1006,7 +1006,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
             }
             try
             {
-                using var blob = await peers.PeerRequestAsync(holder, HttpMethod.Get, $"/p2p/backup/blob?owner={owner}&id={e.Id}", cancel: ct, retry: true);
+                using var blob = await peers.PeerRequestAsync(holder, HttpMethod.Get, $"/p2p/backup/blob?owner={owner}&id={e.Id}", null, ct);
                 if (!blob.IsSuccessStatusCode)
                 {
                     failed++;
@@ -1062,7 +1062,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
         // Uses the same freshest-holder choice as restore, limited to this PC's own backup.
         var row = (await RestorableAsync(ct)).FirstOrDefault(h => h.OwnerDeviceId == self)
             ?? throw new InvalidOperationException("내 백업을 맡아 둔 동료 PC 가 꺼져 있거나 아직 맡긴 백업이 없습니다.");
-        using var rsp = await peers.PeerRequestAsync(row.HolderDeviceId, HttpMethod.Get, $"/p2p/backup/manifest?owner={self}", cancel: ct, retry: true);
+        using var rsp = await peers.PeerRequestAsync(row.HolderDeviceId, HttpMethod.Get, $"/p2p/backup/manifest?owner={self}", null, ct);
         if (!rsp.IsSuccessStatusCode)
         {
             throw new InvalidOperationException(await PeerNetwork.ErrorText(rsp, ct));
@@ -1092,7 +1092,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
     public sealed record DrillPlan(string HolderId, string HolderName, byte[] Key, List<BackupEntry> Picks, BackupEntry? Restore);
 
     /// <summary>복호화한 내용을 해시에 넘기고(되살릴 파일이 있으면 그쪽에도 쓴다) 진행률을 올린다.</summary>
-    private sealed class HashSink(IncrementalHash sha, Stream? copy, IpcJob job) : Stream
+    internal sealed class HashSink(IncrementalHash sha, Stream? copy, IpcJob job) : Stream
     {
         /// <summary>
         /// Counts plaintext bytes written, which RunDrillAsync compares with the entry's recorded
@@ -1163,7 +1163,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
                 long plainLength;
                 try
                 {
-                    using var rsp = await peers.PeerRequestAsync(plan.HolderId, HttpMethod.Get, $"/p2p/backup/blob?owner={owner}&id={e.Id}", cancel: ct, retry: true);
+                    using var rsp = await peers.PeerRequestAsync(plan.HolderId, HttpMethod.Get, $"/p2p/backup/blob?owner={owner}&id={e.Id}", null, ct);
                     if (!rsp.IsSuccessStatusCode)
                     {
                         problems.Add($"{e.Rel}: 맡은 PC 에 조각이 없음");

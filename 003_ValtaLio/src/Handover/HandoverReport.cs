@@ -22,7 +22,7 @@ public static class HandoverReport
     /// two at GB, with trailing zeros dropped. So 900 gives 900 B, 1536 gives 1.5 KB and 1048576
     /// gives 1 MB.
     /// </summary>
-    static string Size(long b) => b < 1 << 20 ? b < 1024 ? $"{b} B" : $"{b / 1024.0:0.#} KB"
+    internal static string Size(long b) => b < 1 << 20 ? b < 1024 ? $"{b} B" : $"{b / 1024.0:0.#} KB"
                                  : b < 1L << 30 ? $"{b / 1048576.0:0.#} MB" : $"{b / 1073741824.0:0.##} GB";
 
     public static string Build(Syvenia.Core.HandoverManifest m)

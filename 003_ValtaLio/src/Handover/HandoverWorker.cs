@@ -7,6 +7,7 @@
  * entry. View and ReportHtml read the same Job under the lock, so the UI can poll progress while
  * the copy runs.
  */
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using Syvenia.Core;
 using ValtaLio.Audit;
@@ -183,7 +184,9 @@ public sealed class HandoverWorker
         try
         {
             job.Status = "파일 목록을 받는 중…";
-            var list = await _peers.GetFileAsync<HandoverFilesWire>(job.DeviceId, "files", CancellationToken.None);
+            using var res = await _peers.PeerRequestAsync(job.DeviceId, HttpMethod.Get, "/p2p/handover/files", null, CancellationToken.None);
+            if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await PeerNetwork.ErrorText(res, CancellationToken.None));
+            var list = (await res.Content.ReadFromJsonAsync<HandoverFilesWire>(Signing.Json))!;
             var todo = list.Files.Where(f => only is null || only.Contains(f.Path)).ToList();
 
             // 공유 → 받을 폴더.
@@ -204,7 +207,7 @@ public sealed class HandoverWorker
             // Total and TotalBytes cover only this run's items, not the earlier run's.
             lock (_gate) { job.Total = items.Count; job.TotalBytes = items.Sum(x => x.File.Size); }
             job.Status = only is null
-                ? $"파일 {items.Count:N0}개({FormatBytes(job.TotalBytes)}) 받는 중…"
+                ? $"파일 {items.Count:N0}개({HandoverReport.Size(job.TotalBytes)}) 받는 중…"
                 : $"실패한 파일 {items.Count:N0}개를 다시 받는 중…";
 
             foreach (var (f, target) in items)
@@ -232,8 +235,8 @@ public sealed class HandoverWorker
                     job.Copied++;
                     job.CopiedBytes += f.Size;
                     // Records the listed size with the hash from CopyAsync.
-                    job.Files.Add(new HandoverFile(f.Path, f.Size, cr.Value.Sha, DateTimeOffset.UtcNow));
-                    job.Status = $"{job.Copied:N0}/{job.Total:N0} 개 · {FormatBytes(job.CopiedBytes)} / {FormatBytes(job.TotalBytes)}";
+                    job.Files.Add(new HandoverFile(f.Path, f.Size, cr.Value.Sha));
+                    job.Status = $"{job.Copied:N0}/{job.Total:N0} 개 · {HandoverReport.Size(job.CopiedBytes)} / {HandoverReport.Size(job.TotalBytes)}";
                 }
             }
             lock (_gate) job.Skipped = list.SkippedShares;

@@ -122,7 +122,7 @@ public sealed class MessageStore
     /// The id is a fresh 32-character hex GUID. The row starts undelivered and unread, with no
     /// sender, so it shows up in Pending until MarkDelivered runs.
     /// </summary>
-    public StoredMessage AddOutgoing(string peer, string text, string? fileName, long fileSize, string? fileToken)
+    public StoredMessage AddOutgoing(string peer, string text, string? fileName = null, long fileSize = 0, string? fileToken = null)
     {
         var m = new StoredMessage(Guid.NewGuid().ToString("N"), peer, true, text, fileName, fileSize, fileToken, Now(), null, false, null, false, null);
         using var db = Open();

@@ -26,12 +26,13 @@ public static class Protect
 
     /// <summary>비밀 문자열을 v2 형식으로 봉인한다.</summary>
     public static string Seal(string text)
-        => V2 + System.Convert.ToBase64String(
+        => !OperatingSystem.IsWindows() ? V2 + KeyFileSeal.Seal(text) : V2 + System.Convert.ToBase64String(
             ProtectedData.Protect(Encoding.UTF8.GetBytes(text), Entropy, DataProtectionScope.CurrentUser));
 
     /// <summary>봉인 문자열을 푼다(v2 또는 예전 형식 모두).</summary>
     public static string Open(string sealedText)
-        => sealedText.StartsWith(V2, System.StringComparison.Ordinal)
+        => !OperatingSystem.IsWindows() ? KeyFileSeal.Open(sealedText.Substring(V2.Length))
+            : sealedText.StartsWith(V2, System.StringComparison.Ordinal)
             ? Encoding.UTF8.GetString(ProtectedData.Unprotect(
                 System.Convert.FromBase64String(sealedText.Substring(V2.Length)), Entropy,
                 DataProtectionScope.CurrentUser))

@@ -129,7 +129,7 @@ public sealed partial class VirtualPrinters : BackgroundService
             {
                 try
                 {
-                    var r = await _peers.PeerRequestAsync(p.DeviceId, HttpMethod.Get, "/p2p/printers", null, ct, throwOnFail: false);
+                    var r = await _peers.PeerRequestAsync(p.DeviceId, HttpMethod.Get, "/p2p/printers", null, ct);
                     // A refusing peer adds no names and is not marked reachable, so its existing
                     // virtual printers are neither listed nor removed.
                     if (!r.IsSuccessStatusCode) continue;   // RB1: 답이 있고 거절 — 기존 가상 프린터는 그대로

@@ -66,7 +66,7 @@ public sealed partial class VirtualPrinters
         }
         try
         {
-            var r = await _peers.PeerRequestAsync(s.DeviceId, HttpMethod.Post, "/p2p/print-cancel?id=" + s.RemoteId, null, ct, throwOnFail: false);
+            var r = await _peers.PeerRequestAsync(s.DeviceId, HttpMethod.Post, "/p2p/print-cancel?id=" + s.RemoteId, null, ct);
             // On refusal the state stays as it was and the printer PC's error text goes back to
             // the caller; null means success.
             if (!r.IsSuccessStatusCode) return await PeerNetwork.ErrorText(r, ct);
@@ -79,6 +79,32 @@ public sealed partial class VirtualPrinters
         }
     }
 
+    /// <summary>「보냄」 폴더의 인쇄를 프린터 PC 로 보냅니다 — 그쪽 작업 id 가 RemoteId 가 됩니다.</summary>
+    private async Task SendOutboxAsync(CancellationToken ct)
+    {
+        foreach (var s in _sent.Values.Where(s => s.RemoteId == null && s.State == "보내기 전"))
+        {
+            try
+            {
+                HttpResponseMessage r;
+                await using (var pdf = File.OpenRead(s.File))
+                    r = await _peers.PeerRequestAsync(s.DeviceId, HttpMethod.Post,
+                        $"/p2p/print?printer={Uri.EscapeDataString(s.Printer)}&title={Uri.EscapeDataString(s.Title)}", new StreamContent(pdf), ct);
+                // 거절이면 다시 보내지 않고 실패로 적습니다.
+                if (!r.IsSuccessStatusCode) { s.State = "실패"; Record(s, "실패"); }
+                else
+                {
+                    var st = await r.Content.ReadFromJsonAsync<PrintStatusWire>(Signing.Json, ct);
+                    s.RemoteId = st?.Id;
+                    s.State = st?.State ?? "대기";
+                }
+                // 프린터 PC 가 받았거나 거절했으니 보낸 PDF 는 지웁니다.
+                File.Delete(s.File);
+            }
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException) { } // 꺼져 있으면 다음 회차에 다시
+        }
+    }
+
     /// <summary>보낸 인쇄의 상태를 프린터 PC 에서 다시 읽습니다 — 「보내는 중」으로 영영 남지 않게.</summary>
     private async Task RefreshSentAsync(CancellationToken ct)
     {
@@ -87,7 +113,7 @@ public sealed partial class VirtualPrinters
         {
             try
             {
-                var r = await _peers.PeerRequestAsync(s.DeviceId, HttpMethod.Get, "/p2p/print-status?id=" + s.RemoteId, null, ct, throwOnFail: false);
+                var r = await _peers.PeerRequestAsync(s.DeviceId, HttpMethod.Get, "/p2p/print-status?id=" + s.RemoteId, null, ct);
                 PrintStatusWire? st = r.IsSuccessStatusCode
                     ? await r.Content.ReadFromJsonAsync<PrintStatusWire>(Signing.Json, ct)
                     : null;

@@ -446,7 +446,7 @@ public sealed class SharedSpace : IDisposable
         CountChange();
     }
 
-    public List<(string rel, long size, DateTime modified)> SearchFiles(string query, int limit)
+    public List<(string Path, long Size, DateTime Modified)> SearchFiles(string query, int limit)
     {
         // At most six words are used, and every word must appear in the relative path, folder
         // names included, ignoring case. "budget team" matches "Team\Q1\Budget.xlsx".

@@ -1,6 +1,8 @@
 /*
  * Sealed records with value equality, one per message shape.
  */
+using Core = Syvenia.Core;
+
 namespace ValtaLio.Space;
 
 /// <summary>
