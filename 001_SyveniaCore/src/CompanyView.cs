@@ -15,7 +15,8 @@ public sealed record CompanyView(
     List<JoinRequestView> PendingRequests,
     List<string> LocalAddresses,
     string? JoinMessage,
-    LicenseUsage? License = null);
+    LicenseUsage? License = null,
+    List<PolicyTeam>? Teams = null);
 
 /// <summary>
 /// Blocked carries a reason text when non-null; ExpiresAt null means no expiry given.

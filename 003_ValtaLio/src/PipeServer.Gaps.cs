@@ -39,7 +39,7 @@ public sealed partial class PipeServer
         return new CompanyView(company.State, company.Policy?.CompanyName ?? f?.CompanyName, f?.DeviceId, f?.DeviceName, f?.UserName,
             company.IsAdmin, company.Policy?.Version ?? 0, member ? network.Peers() : [],
             company.PendingRequests().Select(r => new JoinRequestView(r.DeviceId, r.DeviceName, r.UserName, r.Address, r.RequestedAt)).ToList(),
-            PeerNetwork.LocalAddresses(), company.JoinMessage, member ? company.Usage() : null);
+            PeerNetwork.LocalAddresses(), company.JoinMessage, member ? company.Usage() : null, company.Policy?.Teams);
     }
 
     private AccessRulesView AccessRulesView()

@@ -5,6 +5,7 @@
  */
 using Syvenia.Core;
 using ValtaLio;
+using ValtaLio.Api;
 using ValtaLio.Audit;
 using ValtaLio.Backup;
 using ValtaLio.Handover;
@@ -27,6 +28,7 @@ foreach (var type in new[]
              typeof(LocalPrinters), typeof(PcChecks), typeof(UpdateClient), typeof(IpcJobs),
              typeof(PipeServer), typeof(PeerNetwork), typeof(ScanInbox), typeof(UpdateWorker), typeof(VirtualPrinters),
              typeof(DiskMonitor), typeof(PeerBackup), typeof(AccessAnchors), typeof(LogonLog), typeof(UsbApproval),
+             typeof(PeerEndpoint),
          })
 {
     builder.Services.AddSingleton(type);

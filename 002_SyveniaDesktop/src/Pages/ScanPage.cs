@@ -533,10 +533,10 @@ public sealed class ScanRow
     /// <summary>
     /// Base name plus extension; missing parts become empty.
     /// </summary>
-    public string Name => (I?.Name ?? M?.Name ?? "") + (I?.Ext ?? M?.Ext ?? "");
+    public string Name => I?.FileName ?? M?.FileName ?? "";
     /// <summary>지운 문서는 남은 시간을 보여 준다 — 시간이 지나면 스스로 지워진다는 것을 화면으로 알린다.</summary>
     public string Sub => Trash
-        ? $"{Syvenia.Core.ScanView.Gaji((I?.ReceivedAt ?? DateTimeOffset.Now).AddDays(TrashDays) - DateTimeOffset.Now)} 뒤에 자동으로 지워짐"
+        ? $"{Math.Max(0, (int)((I?.ReceivedAt ?? DateTimeOffset.Now).AddDays(TrashDays) - DateTimeOffset.Now).TotalDays)}일 뒤에 자동으로 지워짐"
         : I is { } i
             ? $"{i.Source} · {Ipc.When(i.ReceivedAt)} 받음" + (i.Delivered ? "" : " · 보내는 중")
             : $"{M!.FromName}님 · {Ipc.When(M.AssignedAt)}" + (M.Downloaded ? "" : " · 받는 중");
@@ -556,7 +556,7 @@ public sealed class ScanRow
     /// </summary>
     public bool Alert => I is null ? !(M?.Done ?? true) : I.State == ScanState.New && !Trash;
     /// <summary>문서 종류 아이콘.</summary>
-    public string Icon => (I?.Kind ?? M?.Kind) switch { "pdf" => "Pdf", "image" => "Img", "office" => "Doc", _ => "File" };
+    public string Icon => Path.GetExtension(Name).ToLowerInvariant() switch { ".pdf" => "Pdf", ".jpg" or ".jpeg" or ".png" or ".tif" or ".tiff" or ".bmp" => "Img", ".doc" or ".docx" or ".xls" or ".xlsx" or ".hwp" or ".hwpx" => "Doc", _ => "File" };
     /// <summary>
     /// Size is shown only for rows with I.
     /// </summary>

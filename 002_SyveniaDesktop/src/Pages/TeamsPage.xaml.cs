@@ -3,7 +3,7 @@
  */
 using System.Text.Json;
 using Syvenia.Core;
-using Syvenia.Desktop.App;
+using static Syvenia.Desktop.App;
 using Syvenia.Desktop.Helpers;
 
 namespace Syvenia.Desktop.Pages;

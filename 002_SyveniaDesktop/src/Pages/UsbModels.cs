@@ -10,6 +10,7 @@ namespace Syvenia.Desktop.Pages;
 
 using System.Windows;
 using System.Windows.Media;
+using System.IO;
 
 using Syvenia.Core;
 

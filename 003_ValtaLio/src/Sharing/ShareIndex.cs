@@ -122,6 +122,14 @@ public sealed class ShareIndex : IDisposable
         return null;
     }
 
+    /// <summary>퇴사 인수인계: asker 에게 보이는 공유의 파일 전부와, 보이지 않아 건너뛴 공유 수.</summary>
+    public Handover.HandoverFilesWire HandoverFiles(string asker)
+    {
+        var shares = _list.All().Where(e => _indexes.ContainsKey(e.Id)).ToList();
+        return new([.. shares.Where(e => Visible(e, asker)).SelectMany(e => _indexes[e.Id].Find([])
+            .Select(f => new Handover.HandoverFileWire(f.Id, e.Id, e.Name, f.Rel, f.Size)))], shares.Count(e => !Visible(e, asker)));
+    }
+
     /// <summary>root 아래에서 owner 가 읽을 수 있는 파일 전부. 숨김·시스템·임시·연결(링크) 항목은 건너뛴다.</summary>
     public static IEnumerable<FileInfo> Files(string root, string? owner) =>
         new DirectoryInfo(root).EnumerateFiles("*", Walk).Where(f => owner is null || UserAccess.CanRead(owner, f.FullName));
