@@ -6,9 +6,9 @@ namespace ValtaLio.Tests;
 
 public sealed class CompanyTests
 {
-    static CompanyStore Store() => new(Path.Combine(Path.GetTempPath(), "company-" + Guid.NewGuid().ToString("N")[..8]));
+    internal static CompanyStore Store() => new(Path.Combine(Path.GetTempPath(), "company-" + Guid.NewGuid().ToString("N")[..8]));
 
-    static CompanyStore Admin()
+    internal static CompanyStore Admin()
     {
         var a = Store();
         a.CreateCompany("우리회사", "김관리");
@@ -16,14 +16,14 @@ public sealed class CompanyTests
     }
 
     // The joiner's steps with the HTTP calls replaced by the admin store's route methods.
-    static (JoinHttpRequest Req, JoinHttpResponse Res, string Key) Request(CompanyStore a, string secret, string user)
+    internal static (JoinHttpRequest Req, JoinHttpResponse Res, string Key) Request(CompanyStore a, string secret, string user)
     {
         var (pub, key) = Pki.CreateDeviceKey();
         var req = new JoinHttpRequest(secret, CompanyStore.NewId(), "PC-" + user, user, pub);
         return (req, a.ReceiveJoin(req, "127.0.0.1:7445"), key);
     }
 
-    static string Secret(CompanyStore a) => Crockford.Normalize(a.CreateInvite(["127.0.0.1"]).Code)[8..];
+    internal static string Secret(CompanyStore a) => Crockford.Normalize(a.CreateInvite(["127.0.0.1"]).Code)[8..];
 
     [Fact]
     public void JoinApproveAuthenticateRevoke()

@@ -17,25 +17,12 @@ public sealed class PeerEndpointTests
 {
     static string Dir() => Path.Combine(Path.GetTempPath(), "peer-" + Guid.NewGuid().ToString("N")[..8]);
 
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     // An admin PC and a PC it approved, joined through the store's own join methods.
     static (CompanyStore A, CompanyStore B) Company()
     {
-        var a = new CompanyStore(Dir());
-        a.CreateCompany("우리회사", "김관리");
-        var secret = Crockford.Normalize(a.CreateInvite(["127.0.0.1"]).Code)[8..];
-        var b = new CompanyStore(Dir());
-        var (pub, key) = Pki.CreateDeviceKey();
-        var req = new JoinHttpRequest(secret, CompanyStore.NewId(), "PC-이직원", "이직원", pub);
-        var res = a.ReceiveJoin(req, "127.0.0.1");
+        var a = CompanyTests.Admin();
+        var b = CompanyTests.Store();
+        var (req, res, key) = CompanyTests.Request(a, CompanyTests.Secret(a), "이직원");
         b.BeginJoin("127.0.0.1", req, res, res.CaCertPem, key);
         a.Approve(req.DeviceId);
         Assert.True(b.TakeJoinStatus(a.JoinStatus(res.RequestId, req.DeviceId)));
@@ -48,7 +35,7 @@ public sealed class PeerEndpointTests
         var services = new ServiceCollection().AddLogging().AddSingleton(company)
             .AddSingleton(new ShareIndex(company, Dir())).AddSingleton<MessageStore>().AddSingleton<PeerNetwork>()
             .BuildServiceProvider();
-        var port = FreePort();
+        var port = StartTests.FreePort();
         await new PeerEndpoint(services, company, NullLogger<PeerEndpoint>.Instance) { Port = port }.StartAsync(CancellationToken.None);
         // The endpoint opens within its first poll.
         for (var i = 0; i < 50; i++)

@@ -56,7 +56,7 @@ public sealed class ScanUpdateTests
         });
         var dir = Directory.CreateTempSubdirectory("update-").FullName;
         File.WriteAllText(Path.Combine(dir, "settings.json"), $"{{\"updateServer\":\"http://127.0.0.1:{port}\"}}");
-        using var service = StartTests.Start(dir, out var pipe);
+        using var service = StartTests.Start(dir, out var pipe, out _);
         try
         {
             async Task<ServiceStatus> Check(UpdateState until)

@@ -1,11 +1,7 @@
-using System.Diagnostics;
-using System.IO.Pipes;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.Json;
 using Syvenia.Core;
 using ValtaLio.Net;
 using Xunit;
+using static ValtaLio.Tests.StartTests;
 
 namespace ValtaLio.Tests;
 
@@ -73,36 +69,11 @@ public sealed class ShareTests
 
     // ── two copies of the service as two PCs of one company ──
 
-    static async Task<IpcResponse> Call(string pipe, string command, object? arg = null)
-    {
-        await using var p = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await p.ConnectAsync(10_000);
-        await IpcWire.WriteAsync(p, new IpcRequest(command, arg as string ?? (arg is null ? null : JsonSerializer.Serialize(arg, Signing.Json))), default);
-        return (await IpcWire.ReadAsync<IpcResponse>(p, default))!;
-    }
-
-    static (Process, string pipe, int port) StartService()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        var pipe = "share-test-" + Guid.NewGuid().ToString("N")[..8];
-        var psi = new ProcessStartInfo("dotnet", [typeof(ShareIndex).Assembly.Location]) { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.Environment["SYVENIA_DATA_DIR"] = TempDir();
-        psi.Environment["SYVENIA_PIPE"] = pipe;
-        psi.Environment["SYVENIA_PORT"] = port.ToString();
-        var process = Process.Start(psi)!;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        return (process, pipe, port);
-    }
-
     [Fact]
     public async Task SearchOverPeerRouteFindsAndDownloadsBsFile()
     {
-        var (pa, a, portA) = StartService();
-        var (pb, b, _) = StartService();
+        using var pa = Start(TempDir(), out var a, out var portA);
+        using var pb = Start(TempDir(), out var b, out _);
         try
         {
             await Until(async () => { try { return (await Call(a, "company")).Ok && (await Call(b, "company")).Ok; } catch (Exception) { return false; } }, ok => ok);
