@@ -18,7 +18,7 @@ public sealed class PeerEndpointTests
     static string Dir() => Path.Combine(Path.GetTempPath(), "peer-" + Guid.NewGuid().ToString("N")[..8]);
 
     // An admin PC and a PC it approved, joined through the store's own join methods.
-    static (CompanyStore A, CompanyStore B) Company()
+    internal static (CompanyStore A, CompanyStore B) Company()
     {
         var a = CompanyTests.Admin();
         var b = CompanyTests.Store();
@@ -29,12 +29,13 @@ public sealed class PeerEndpointTests
         return (a, b);
     }
 
-    // One PC: its own services, as Program registers them, and its endpoint on a free port.
-    static async Task<(PeerNetwork Net, int Port)> Pc(CompanyStore company)
+    // One PC: its own services, as Program registers them (plus what a test adds), and its endpoint on a free port.
+    internal static async Task<(PeerNetwork Net, int Port)> Pc(CompanyStore company, Action<IServiceCollection>? more = null)
     {
-        var services = new ServiceCollection().AddLogging().AddSingleton(company)
-            .AddSingleton(new ShareIndex(company, Dir())).AddSingleton<MessageStore>().AddSingleton<PeerNetwork>()
-            .BuildServiceProvider();
+        var collection = new ServiceCollection().AddLogging().AddSingleton(company)
+            .AddSingleton(new ShareIndex(company, Dir())).AddSingleton<MessageStore>().AddSingleton<PeerNetwork>();
+        more?.Invoke(collection);
+        var services = collection.BuildServiceProvider();
         var port = StartTests.FreePort();
         await new PeerEndpoint(services, company, NullLogger<PeerEndpoint>.Instance) { Port = port }.StartAsync(CancellationToken.None);
         // The endpoint opens within its first poll.
