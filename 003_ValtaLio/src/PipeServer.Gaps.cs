@@ -2,7 +2,7 @@
  * The views and small steps that the command cases call by name: the company, message and access
  * rule views, the audit line for permission changes, sending a message, the destruction log, the
  * work report and the evidence of a management plan period. Each reads the same objects as the
- * cases; the work report and the destruction log read this PC's own records.
+ * cases; the destruction log, and the work report for an admin, gather from the company's PCs.
  */
 using System.IO.Pipes;
 using Syvenia.Core;
@@ -100,18 +100,22 @@ public sealed partial class PipeServer
             : throw new InvalidOperationException("복구할 폴더에 파일을 만들 수 없습니다." + (opened.Err is { } e ? " " + e.Message : ""));
     }
 
-    /// <summary>이 PC 의 파기 기록 — days 가 0 이면 전부.</summary>
+    /// <summary>회사 PC 모두의 파기 기록 — days 가 0 이면 전부. 답하지 않은 PC 는 MissingPcs.</summary>
     private Task<DestroyView> DestroyViewAsync(int days, CancellationToken ct) =>
-        Task.FromResult(new DestroyView(destroy.List(days), [], null));
+        destroy.CompanyAsync(network, company.Policy!.Devices.First(d => d.DeviceId == company.File.DeviceId).Name, days, ct);
 
-    /// <summary>근무 기록 — 이 PC 에 쌓인 것.</summary>
-    private Task<WorkReport> WorkReportAsync(WorkQuery q, bool admin, CancellationToken ct)
+    /// <summary>근무 기록 — 관리자는 회사 PC 모두에서 모으고, 아니면 이 PC 에 쌓인 것.</summary>
+    private async Task<WorkReport> WorkReportAsync(WorkQuery q, bool admin, CancellationToken ct)
     {
         var enabled = company.Rules.WorkLog && company.PaidFeature() is null;
         var self = company.Policy!.Devices.First(d => d.DeviceId == company.File.DeviceId);
         var notice = company.PaidFeature() ?? (enabled ? null : "회사에서 근무 기록을 켜지 않았습니다.");
-        return Task.FromResult(new WorkReport(enabled, admin && company.IsAdmin,
-            notice is null ? workLog.Query(q.From, q.To, self.UserName, self.Name) : [], [], notice));
+        var all = admin && company.IsAdmin;
+        List<WorkDay> days = [];
+        List<string> missed = [];
+        if (notice is null && all) (days, missed) = await workLog.CompanyAsync(network, q.From, q.To, self, ct);
+        else if (notice is null) days = workLog.Query(q.From, q.To, self.UserName, self.Name);
+        return new WorkReport(enabled, all, days, missed, notice);
     }
 
     /// <summary>점검 기간의 근거 — 기간 안의 접근 기록, PC 점검 결과, 백업 상태.</summary>

@@ -22,6 +22,7 @@ using ValtaLio.Net;
 using ValtaLio.Printing;
 using ValtaLio.Scan;
 using ValtaLio.Space;
+using ValtaLio.Work;
 
 namespace ValtaLio.Api;
 
@@ -333,6 +334,14 @@ public sealed class PeerEndpoint(IServiceProvider services, CompanyStore company
         {
             var self = company.Policy!.Devices.First(d => d.DeviceId == company.File!.DeviceId);
             return Json(Get<LogonLog>().Query(Q(c, "from"), Q(c, "to"), Q(c, "fails") == "true", self.Name, self.UserName));
+        });
+        // 관리자 PC 가 회사 전체로 모으는 파기 기록·PC 점검 결과·근무 기록 — 이 PC 것만 답한다.
+        Admin(app, "/p2p/destroy-log", (c, _) => Json(Get<DestroyLog>().List(int.TryParse(Q(c, "days"), out var d) ? d : 0)));
+        Admin(app, "/p2p/pc-check", (_, _) => Get<PcChecks>().Mine is { } m ? Json(m) : Error(404, "이 PC 는 아직 점검하지 않았습니다."));
+        Admin(app, "/p2p/work-log", (c, _) =>
+        {
+            var self = company.Policy!.Devices.First(d => d.DeviceId == company.File!.DeviceId);
+            return Json(Get<WorkLog>().Query(Q(c, "from"), Q(c, "to"), self.UserName, self.Name));
         });
         Admin(app, "/p2p/access-log", (c, _) =>
         {

@@ -4,12 +4,14 @@
  * line to the access log and wipes the staging path in the background: every file is overwritten
  * once with zeros, then deleted. The entry ends as "완료" or "일부 실패". Unfinished entries are
  * wiped again when the service starts. Confirmations are kept by entry id on the PC where an admin
- * confirmed, so entries fetched from other PCs can be confirmed too. The ledger is one JSON file
- * guarded by one lock. ReportHtml renders the printable destruction certificate.
+ * confirmed, so entries fetched from other PCs can be confirmed too. CompanyAsync gathers the
+ * ledgers of the company's PCs (/p2p/destroy-log) for the admin PC's view. The ledger is one JSON
+ * file guarded by one lock. ReportHtml renders the printable destruction certificate.
  */
 using System.Net;
 using System.Text;
 using Syvenia.Core;
+using ValtaLio.Net;
 
 namespace ValtaLio.Audit;
 
@@ -123,6 +125,18 @@ public sealed class DestroyLog
         List<DestroyEntry> rows;
         using (_gate.EnterScope()) rows = _ledger.Rows.Select(r => r.Entry).Where(e => e.At >= since).ToList();
         return rows.Select(Confirmed).OrderByDescending(e => e.At).ToList();
+    }
+
+    /// <summary>
+    /// 회사 PC 모두의 파기 기록 — 이 PC 것에 켜진 PC 들이 답한 것을 그 PC 이름과 이 PC 의 확인을 붙여 더한다.
+    /// 답하지 않은 PC 는 MissingPcs 에 남는다.
+    /// </summary>
+    public async Task<DestroyView> CompanyAsync(PeerNetwork network, string pcName, int days, CancellationToken ct)
+    {
+        var (got, missed) = await network.AskAllAsync<List<DestroyEntry>>($"/p2p/destroy-log?days={days}", ct, 8);
+        var items = List(days).Select(e => e with { PcName = pcName })
+            .Concat(got.SelectMany(a => a.Value.Select(e => Confirmed(e) with { PcName = a.Device.Name })));
+        return new DestroyView(items.OrderByDescending(e => e.At).ToList(), missed, null);
     }
 
     /// <summary>끝난 파기에 확인자를 남긴다. 한 번 남긴 확인은 바꿀 수 없다.</summary>

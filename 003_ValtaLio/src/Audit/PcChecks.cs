@@ -1,7 +1,8 @@
 /*
  * The PC security check and the asset register. Kick runs the check of this PC in the background
  * and keeps the result as Mine; KickCollect builds the register from the company's PCs, each row
- * carrying the check result known for that PC. The register is a paid feature for the company
+ * carrying the check result that PC answered (/p2p/pc-check), or the last one known when it is
+ * off; the service runs both every 30 minutes. The register is a paid feature for the company
  * administrator: CanCollect gives the reason when it may not be used. Windows-only checks
  * (BitLocker, antivirus, updates, firewall) read the registry, so on another OS they answer
  * "확인 불가".
@@ -15,7 +16,7 @@ using ValtaLio.Net;
 
 namespace ValtaLio.Audit;
 
-public sealed class PcChecks(CompanyStore company, PeerNetwork network)
+public sealed class PcChecks(CompanyStore company, PeerNetwork network) : BackgroundService
 {
     private readonly object _gate = new();
     private Task? _run, _collect;
@@ -30,6 +31,17 @@ public sealed class PcChecks(CompanyStore company, PeerNetwork network)
     {
         lock (_gate)
             if (_run is null || _run.IsCompleted) _run = Task.Run(() => Mine = Run());
+    }
+
+    /// <summary>켜진 PC 는 30분마다 스스로 점검하고, 관리자 PC 는 그때 회사 PC 들의 결과를 모은다.</summary>
+    protected override async Task ExecuteAsync(CancellationToken ct)
+    {
+        while (true)
+        {
+            Kick();
+            if (CanCollect() is null) KickCollect();
+            await Task.Delay(TimeSpan.FromMinutes(30), ct);
+        }
     }
 
     /// <summary>자산 대장을 쓸 수 없는 이유, 쓸 수 있으면 null.</summary>
@@ -59,7 +71,7 @@ public sealed class PcChecks(CompanyStore company, PeerNetwork network)
     /// <summary>자산 대장 HTML — PC 마다 사양과 점검 결과 한 줄.</summary>
     public string ReportHtml()
     {
-        if (_collectedAt is null) Collect();
+        if (_collectedAt is null) Collect().GetAwaiter().GetResult();
         static string H(string? s) => WebUtility.HtmlEncode(s ?? "");
         var sb = new StringBuilder();
         sb.Append("<!doctype html><meta charset=\"utf-8\"><title>자산 대장</title><h1>")
@@ -80,11 +92,15 @@ public sealed class PcChecks(CompanyStore company, PeerNetwork network)
 
     private static string Gb(long b) => $"{b / 1_073_741_824.0:0.#}GB";
 
-    private void Collect()
+    private async Task Collect()
     {
         var self = company.File?.DeviceId;
+        var (got, _) = await network.AskAllAsync<PcCheck>("/p2p/pc-check", CancellationToken.None, 8);
+        // 답하지 않은(꺼진) PC 는 마지막으로 모은 결과를 그대로 둔다.
+        var last = Assets();
+        PcCheck? Of(string id) => got.FirstOrDefault(g => g.Device.DeviceId == id).Value ?? last.FirstOrDefault(a => a.DeviceId == id)?.Check;
         var rows = network.Peers().Where(p => !p.Revoked).Select(p => new AssetRow(p.DeviceId, p.UserName, p.Name,
-            p.Online, p.LastSeen, p.DeviceId == self ? Mine ?? Run() : null!)).ToList();
+            p.Online, p.LastSeen, p.DeviceId == self ? Mine ?? Run() : Of(p.DeviceId)!)).ToList();
         lock (_gate) { _assets = rows; _collectedAt = DateTimeOffset.UtcNow; }
     }
 

@@ -4,12 +4,14 @@
  * minute, keeps the most active state when a minute is written twice, and once per local day
  * deletes rows older than KeepDays. Query groups rows by local date and derives the first and last
  * active minute, the active count and the other minutes between them. Every call opens its own
- * pooled connection.
+ * pooled connection. CompanyAsync adds the days the company's other PCs answer (/p2p/work-log)
+ * for the admin's report.
  */
 using System.Data.Common;
 using System.Globalization;
 using Syvenia.Core;
 using Microsoft.Data.Sqlite;
+using ValtaLio.Net;
 
 namespace ValtaLio.Work;
 
@@ -143,5 +145,16 @@ public sealed class WorkLog
                 active, Math.Max(0, span - active)));
         }
         return list;
+    }
+
+    /// <summary>회사 PC 모두의 근무 기록 — 이 PC 것에, 다른 PC 들이 답한 것을 그 PC 의 사람·PC 이름으로 붙인다. 답하지 않은 PC 는 Missing.</summary>
+    public async Task<(List<WorkDay> Days, List<string> Missing)> CompanyAsync(PeerNetwork network, string from, string to,
+        PolicyDevice self, CancellationToken ct)
+    {
+        var (got, missed) = await network.AskAllAsync<List<WorkDay>>(
+            $"/p2p/work-log?from={Uri.EscapeDataString(from)}&to={Uri.EscapeDataString(to)}", ct, 8);
+        var days = Query(from, to, self.UserName, self.Name);
+        foreach (var (d, rows) in got) days.AddRange(rows.Select(w => w with { UserName = d.UserName, PcName = d.Name }));
+        return (days.OrderBy(w => w.Date).ThenBy(w => w.UserName).ToList(), missed);
     }
 }
