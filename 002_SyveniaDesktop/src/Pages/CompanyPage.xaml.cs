@@ -307,7 +307,7 @@ public partial class CompanyPage : UserControl, IPage
 
     async void OnApprove(object sender, RoutedEventArgs e)
     {
-        // The Tag here is the DeviceId string bound in the PendingList template.
+        // The Tag here is the RequestId string bound in the PendingList template.
         if (sender is Button { Tag: string id })
             Apply(await Ipc.CallAsync("approve", id));
     }
