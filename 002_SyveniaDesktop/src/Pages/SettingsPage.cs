@@ -20,6 +20,7 @@ public sealed record LogonRow(LogonEvent E, bool InBurst)
     DateTime Local => E.At.ToLocalTime().DateTime;
 
     public string When => Local.ToString("M/d (ddd) HH:mm", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"));
+    public string Weekday => Local.ToString("dddd", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"));
     public System.Windows.Media.Brush DayBrush => Local.DayOfWeek is System.DayOfWeek.Sunday
         or System.DayOfWeek.Saturday ? R("Red") : R("Ink");
 
@@ -29,8 +30,13 @@ public sealed record LogonRow(LogonEvent E, bool InBurst)
     /// </summary>
     public string Kind => LogonText.KindText(E.Kind)
         + (E.Method is { } m && E.Kind != "unlock" ? " · " + m : "");
+    /// <summary>
+    /// The kind alone, for the list whose method stands in its own column.
+    /// </summary>
+    public string KindText => LogonText.KindText(E.Kind);
 
     public bool Failed => E.Kind == "fail";
+    public System.Windows.Media.Brush KindColor => Failed ? R("Red") : R("Ink");
     /// <summary>
     /// A failure with no reason still shows a fallback text.
     /// </summary>
@@ -38,6 +44,7 @@ public sealed record LogonRow(LogonEvent E, bool InBurst)
     public System.Windows.Media.Brush ResultBrush => Failed ? R("Red") : R("Secondary");
     public System.Windows.FontWeight ResultWeight => Failed
         ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
+    public string Burst => InBurst ? "반복 실패" : "";
     /// <summary>
     /// Each read creates a new pale red brush for rows inside a failure burst.
     /// </summary>
@@ -65,6 +72,7 @@ public sealed record WorkRow(WorkDay D)
     DateTime Date => DateTime.ParseExact(D.Date, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
     public string Day => Date.ToString("M/d (ddd)", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"));
+    public string Weekday => Date.ToString("dddd", System.Globalization.CultureInfo.GetCultureInfo("ko-KR"));
     public System.Windows.Media.Brush DayBrush => Date.DayOfWeek is System.DayOfWeek.Sunday
         or System.DayOfWeek.Saturday ? R("Red") : R("Ink");
 
@@ -73,6 +81,11 @@ public sealed record WorkRow(WorkDay D)
     /// </summary>
     public string First => D.First?.ToLocalTime().ToString("HH:mm") ?? "";
     public string Last => D.Last?.ToLocalTime().ToString("HH:mm") ?? "";
+    public string Span => First.Length > 0 ? $"{First} ~ {Last}" : "";
+    /// <summary>
+    /// More than four hours used in the day with not one minute away.
+    /// </summary>
+    public bool NoBreak => D.ActiveMinutes > 240 && D.AwayMinutes == 0;
     public string Active => Hm(D.ActiveMinutes);
     public string Away => Hm(D.AwayMinutes);
 }
