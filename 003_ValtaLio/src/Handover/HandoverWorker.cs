@@ -183,6 +183,8 @@ public sealed class HandoverWorker
     {
         try
         {
+            // 한꺼번에 많이 쓰므로 받는 동안 그 폴더를 공용 공간의 변경 집계(랜섬웨어 멈춤)에서 뺀다. 공간 밖 폴더는 애초에 집계되지 않는다.
+            using var quiet = _space.Quiet(job.Folder);
             job.Status = "파일 목록을 받는 중…";
             using var res = await _peers.PeerRequestAsync(job.DeviceId, HttpMethod.Get, "/p2p/handover/files", null, CancellationToken.None);
             if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await PeerNetwork.ErrorText(res, CancellationToken.None));

@@ -467,9 +467,9 @@ public sealed class SharedSpace : IDisposable
     {
         // Matches a meta-folder segment anywhere in the path by plain substring.
         if (path.Contains("\\.syvenia\\")) return true;
-        // Appending a backslash lets a quiet folder match itself too. The key "D:\Docs\Unz\"
+        // Appending the separator (a backslash on Windows) lets a quiet folder match itself too. The key "D:\Docs\Unz\"
         // matches "D:\Docs\Unz" and "D:\Docs\Unz\a.txt", but not "D:\Docs\Unzip2\a.txt".
-        if (_quiet.Keys.Any(q => (path + "\\").StartsWith(q, StringComparison.OrdinalIgnoreCase))) return true;
+        if (_quiet.Keys.Any(q => (path + Path.DirectorySeparatorChar).StartsWith(q, StringComparison.OrdinalIgnoreCase))) return true;
         // Self-writes match only the exact full path, and only until their expiry.
         return _selfWrites.TryGetValue(path, out var until) && until > DateTimeOffset.UtcNow;
     }
@@ -490,9 +490,9 @@ public sealed class SharedSpace : IDisposable
     /// 돌려받은 것을 Dispose 하면 다시 집계합니다.</summary>
     public IDisposable Quiet(string fullDir)
     {
-        // The key always ends in a single backslash so Ignored can match by prefix. Two Quiet
+        // The key always ends in a single separator (a backslash on Windows) so Ignored can match by prefix. Two Quiet
         // calls on the same folder share one key, so disposing either ends the quiet for both.
-        var key = fullDir.TrimEnd('\\') + '\\';
+        var key = fullDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         _quiet[key] = 0;
         return new Releaser(() => _quiet.TryRemove(key, out _));
     }
@@ -529,7 +529,7 @@ public sealed class SharedSpace : IDisposable
         var full = Path.GetFullPath(Path.Combine(root, rel));
         // A second check on the normalized result, with the same trailing-backslash prefix test
         // used for the index.
-        if (!(full + "\\").StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!(full + Path.DirectorySeparatorChar).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new UnauthorizedAccessException("허용되지 않은 경로입니다.");
         // Segments of the final full path are checked again for the meta name.
         if (full.Length > root.Length)
