@@ -68,7 +68,11 @@ public sealed class AccessAnchors : BackgroundService
                         var tip = await res.Content.ReadFromJsonAsync<AccessTipWire>(cancellationToken: cts.Token);
                         if (tip is null || tip.TipId == 0 || !tip.Intact) return;
                         if (anchors.TryGetValue(d.DeviceId, out var old) && old.Id >= tip.TipId && old.Hash != tip.TipHash)
+                        {
                             _log.LogWarning("접근 기록 기준점이 바뀌었다 — {User}의 옛 기준점은 #{Id} 높이였는데 이제 그 행이 다르다", d.UserName, old.Id);
+                            // 보고서·화면이 찾는 훼손 흔적을 그 PC 몫으로 관리자 PC 의 접근 기록에 남긴다.
+                            _audit.Add(d.DeviceId, d.UserName, "access-tamper", $"{d.Name} 의 접근 기록 #{old.Id} 높이의 행이 바뀌었습니다");
+                        }
                         anchors[d.DeviceId] = new Anchor(tip.TipId, tip.TipHash, DateTimeOffset.UtcNow);
                         found++;
                     }
