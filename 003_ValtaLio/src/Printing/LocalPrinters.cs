@@ -7,12 +7,13 @@
  */
 using System.Collections.Concurrent;
 using Syvenia.Core;
+using ValtaLio.Audit;
 using ValtaLio.Net;
 using Microsoft.Extensions.Logging;
 
 namespace ValtaLio.Printing;
 
-public sealed class LocalPrinters(CompanyStore company, ILogger<LocalPrinters> log)
+public sealed class LocalPrinters(CompanyStore company, AccessLog audit, ILogger<LocalPrinters> log)
 {
     private readonly string _sharedPath = Path.Combine(AppInfo.DataDir, "printers-shared.json");
     private readonly string _inbox = Path.Combine(AppInfo.DataDir, "spool", "in");
@@ -75,15 +76,24 @@ public sealed class LocalPrinters(CompanyStore company, ILogger<LocalPrinters> l
         Directory.CreateDirectory(_inbox);
         var id = CompanyStore.NewId();
         var file = Path.Combine(_inbox, id + ".pdf");
-        await using (var fs = File.Create(file)) await pdf.CopyToAsync(fs, ct);
+        long size;
+        await using (var fs = File.Create(file)) { await pdf.CopyToAsync(fs, ct); size = fs.Length; }
         var job = new Job { Id = id, Title = title, Printer = printer, Peer = company.NameOf(fromDeviceId) ?? fromDeviceId, File = file };
         _jobs[id] = job;
         _ = Task.Run(async () =>
         {
             job.State = "인쇄 중";
+            var pages = await PrintHost.PageCountAsync(file);
             var (ok, err, _) = await PowerShellRunner.RunAsync(
                 "Start-Process -FilePath $env:SYVENIA_ARG0 -Verb PrintTo -ArgumentList ('\"' + $env:SYVENIA_ARG1 + '\"') -Wait",
                 file, printer);
+            // 받은 인쇄는 프린터 PC 의 접근 기록에 보낸 사람 몫의 print 로 남긴다 — 보낸 PC 의 print-send 와 같은 꼴.
+            try
+            {
+                audit.Add(fromDeviceId, company.NameOf(fromDeviceId) ?? "", "print", PrintText.Target(title, printer, pages, 1,
+                    job.State == "취소" ? PrintText.Canceled : ok ? PrintText.Printed : PrintText.Failed), size);
+            }
+            catch (Exception e) { log.LogWarning(e, "인쇄 기록을 남기지 못했습니다"); }
             if (job.State == "취소") return;
             job.State = ok ? "완료" : "실패";
             job.Error = ok ? "" : err;

@@ -12,6 +12,8 @@ public static class PrintHost
     /// <summary>쪽 수. 읽지 못하면 0.</summary>
     public static async Task<int> PageCountAsync(string path)
     {
+        // Windows 가 없으면 WinRT 를 부르지 않는다 — 부르면 그 모듈의 뒷정리가 서비스를 멈춘다.
+        if (!OperatingSystem.IsWindows()) return 0;
         try
         {
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
