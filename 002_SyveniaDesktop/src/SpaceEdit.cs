@@ -131,7 +131,7 @@ public static class SpaceEdit
     /// Polls the full transfer list every 250 ms, 1200 times. An id missing from the list counts as
     /// still running.
     /// </summary>
-    static async Task<string?> WaitTransferAsync(string id)
+    internal static async Task<string?> WaitTransferAsync(string id)
     {
         for (var i = 0; i < 1200; i++)            // 최대 5분
         {

@@ -119,7 +119,7 @@ public partial class SearchPage : UserControl, IPage
                            ? " · 응답 없음: " + string.Join(", ", view.OfflinePeers) : "");
     }
 
-    private static string Downloads()
+    internal static string Downloads()
     {
         var dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");

@@ -239,31 +239,14 @@ public partial class SpacePage : UserControl, IPage
     private async void OnDownload(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: SpaceRow row } b) return;
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-        Directory.CreateDirectory(dir);
-        var target = SafeNames.UniqueIn(dir, row.Name, "받은 파일");
+        var target = SafeNames.UniqueIn(SearchPage.Downloads(), row.Name, "받은 파일");
         if (await RunAsync(b, "space-download", new SpaceDownloadArgs(row.Path, target, false)) is not { } r) return;
-        var id = r.Data!.Value.GetProperty("transferId").GetString();
         Status.Text = $"‘{row.Name}’ 받는 중…";
-        // 받기 목록에서 이 받기를 찾는다 — 500 ms 마다, 10분까지.
-        for (var i = 0; i < 1200; i++)
-        {
-            await Task.Delay(500);
-            var t = (await Ipc.CallAsync("transfers")).As<List<TransferView>>()?.FirstOrDefault(x => x.Id == id);
-            if (t?.State == TransferState.Done)
-            {
-                Status.Text = $"‘{Path.GetFileName(target)}’ 을(를) 다운로드 폴더에 받았습니다.";
-                Process.Start("explorer.exe", $"/select,\"{target}\"");
-                return;
-            }
-            if (t?.State == TransferState.Failed)
-            {
-                Status.Text = "";
-                ShowError(t.Error ?? "받지 못했습니다.");
-                return;
-            }
-        }
-        Status.Text = "받는 데 오래 걸리고 있습니다. 문서 검색 화면의 받기 목록에서 확인해 주세요.";
+        var error = await SpaceEdit.WaitTransferAsync(r.Data!.Value.GetProperty("transferId").GetString()!);
+        Status.Text = "";
+        if (error is not null) { ShowError(error); return; }
+        Status.Text = $"‘{Path.GetFileName(target)}’ 을(를) 다운로드 폴더에 받았습니다.";
+        Process.Start("explorer.exe", $"/select,\"{target}\"");
     }
 
     private async void OnVersions(object sender, RoutedEventArgs e)
