@@ -126,6 +126,7 @@ public sealed partial class PipeServer
         var e = log.Entries;
         var facts = await PlanFactsAsync(ct);
         var assets = pcCheck.Assets();
+        var destroyed = (await DestroyViewAsync(0, ct)).Items;
         PlanEvidenceItem Item(string key, string title, int count, string level, string page, string? arg, IEnumerable<string> details) =>
             new(key, title, $"{count}건", count == 0 ? "ok" : level, page, arg ?? "", details.Take(20).ToList());
         var prints = e.Select(PrintRow).ToList();
@@ -139,8 +140,8 @@ public sealed partial class PipeServer
                 e.Where(x => AccPrnOut(x) && AccPrnAfter(x)).OrderBy(AccPrnAfterAt).Select(x => $"{x.At.ToLocalTime():MM-dd HH:mm} {x.UserName}: {x.Target}")),
             Item("print-bulk", "하루 100장 넘는 인쇄", prints.Where(Printed).GroupBy(UserDay).Count(BulkDay), "look", "printers", null,
                 prints.Where(Printed).GroupBy(UserDay).Where(BulkDay).Select(g => $"{g.Key.Item2:MM-dd} {g.Key.Item1}")),
-            Item("destroy", "파기 확인 안 된 기록", destroy.List(0).Count(Destroyable), "bad", "destroy", null,
-                destroy.List(0).Where(Destroyable).Select(x => $"{x.Name} ({x.State})")),
+            Item("destroy", "파기 확인 안 된 기록", destroyed.Count(Destroyable), "bad", "destroy", null,
+                destroyed.Where(Destroyable).Select(x => $"{x.Name} ({x.State})")),
             Item("pc", "위험한 PC", assets.Count(HasDanger), "bad", "check", null, assets.Where(HasDanger).Select(DangerLine)),
             Item("backup", "백업 경고", facts.BackupWarning is { Length: > 0 } ? 1 : 0, "bad", "backup", null,
                 new[] { facts.BackupWarning, facts.DrillHint }.Where(x => !string.IsNullOrEmpty(x))!),
