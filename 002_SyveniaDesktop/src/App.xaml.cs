@@ -233,11 +233,11 @@ public partial class App : System.Windows.Application
         _tray.BalloonTipClicked += async (_, _) =>
         {
             ShowWindow();
-            // A pending page takes priority over a conversation and is cleared once used.
+            // A pending page takes priority over a conversation, and either one is cleared once used.
             // SpaceEdit and CloudFolder balloons leave both fields unchanged, so clicking one of
             // them acts on whichever field was set last.
             if (_balloonPage is { } pg) { _balloonPage = null; _window?.Show(pg); }
-            else if (_lastFrom is { } from && _window is not null) await _window.OpenMessagesAsync(from);
+            else if (_lastFrom is { } from && _window is not null) { _lastFrom = null; await _window.OpenMessagesAsync(from); }
         };
         _tray.MouseClick += (_, e) =>
         {
