@@ -1823,7 +1823,17 @@ public sealed class CloudFolder
 
     /// <summary>서버가 아는 경로인지.</summary>
     private bool Tracked(string rel)
-        => _state.Known.ContainsKey(rel) || _tree.ContainsKey(rel);
+    {
+        _gate.Wait();
+        try
+        {
+            return _state.Known.ContainsKey(rel) || _tree.ContainsKey(rel);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
 
     /// <summary>
     /// 서버에서 지우거나(toRel 이 null) 이름을 바꿉니다. r 이 있으면 결과를 Cloud Files 에 알립니다.
