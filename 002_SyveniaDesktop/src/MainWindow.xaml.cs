@@ -403,8 +403,8 @@ public partial class MainWindow : Window
         // seconds.
         var script = string.Join(" & ", new[]
         {
-            $"sc create {svc} binPath= \"{ServiceExe}\" start= delayed-auto DisplayName= \"ValtaLio\"",
-            $"sc config {svc} binPath= \"{ServiceExe}\" start= delayed-auto",
+            $"sc create {svc} binPath= \"\\\"{ServiceExe}\\\"\" start= delayed-auto DisplayName= \"ValtaLio\"",
+            $"sc config {svc} binPath= \"\\\"{ServiceExe}\\\"\" start= delayed-auto",
             "sc failure " + svc + " reset= 86400 actions= restart/5000/restart/30000/restart/60000",
             "sc start " + svc
         });
