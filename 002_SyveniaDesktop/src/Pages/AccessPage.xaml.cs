@@ -58,7 +58,9 @@ public partial class AccessPage : UserControl, IPage
 
     async Task LoadAsync()
     {
-        var resp = await Ipc.CallAsync("access-report", _days.ToString());
+        var days = _days;
+        var resp = await Ipc.CallAsync("access-report", days.ToString());
+        if (days != _days) return;
         _loadedAt = DateTime.Now;
         if (!resp.Ok) { Notice(resp.Error); return; }
 
@@ -228,7 +230,8 @@ public partial class AccessPage : UserControl, IPage
             csv.Append($"{en.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{NG(en.UserName)},{NG(AccessRow.ActionText(en.Action))},"
                      + $"{NG(en.Target)},{en.Size},{NG(en.Owner)}\r\n");
         // UTF8Encoding(true) writes the BOM the summary above mentions.
-        File.WriteAllText(dlg.FileName, csv.ToString(), new UTF8Encoding(true));
+        try { File.WriteAllText(dlg.FileName, csv.ToString(), new UTF8Encoding(true)); }
+        catch (IOException ex) { Notice(ex.Message); }
     }
 
     /// <summary>
