@@ -266,6 +266,7 @@ public partial class BackupPage : UserControl, IPage {
             // The restored file path rides on the open button's Tag for OnDrillOpen.
             open.Tag = r.Restored;
             open.Visibility = r.Restored is null ? Visibility.Collapsed : Visibility.Visible;
+            _drilling = false;
             await LoadAsync(full: false);   // 마지막 연습 시각이 상태에 반영된다
         } finally {
             _drilling = false;
