@@ -40,9 +40,8 @@ public partial class CompanyPage : UserControl, IPage
         var r = await Ipc.CallAsync("company", null);
         Apply(r);
 
-        // Read after Apply, so the admin check sees the view that Apply just received if it was a
-        // member view.
-        var c = _view;
+        // Read from this reply, so the admin check sees only the view that Apply just received.
+        var c = r.As<CompanyView>();
         if (c is { State: CompanyState.Member, IsAdmin: true })
         {
             r = await Ipc.CallAsync("handover", null);
