@@ -41,6 +41,7 @@ public partial class MessagesPage : UserControl, IPage
     /// code raises.
     /// </summary>
     private bool _applying;
+    private bool _sending;
     private MessageView _notice;
     /// <summary>
     /// Ids of notices the user hid, kept only in memory, so a hidden notice stays hidden across
@@ -214,9 +215,11 @@ public partial class MessagesPage : UserControl, IPage
     private async Task SendAsync()
     {
         // Whitespace-only text with no attachment is ignored; text that passes is sent untrimmed.
-        if (_peer == null || (Input.Text.Trim().Length == 0 && _attach == null)) return;
+        if (_sending || _peer == null || (Input.Text.Trim().Length == 0 && _attach == null)) return;
+        _sending = true;
         SendButton.IsEnabled = false;
         var res = await Ipc.CallAsync("send-message", new SendMessageArgs(_peer, Input.Text, _attach, NoticeCheck.IsChecked == true));
+        _sending = false;
         SendButton.IsEnabled = true;
         if (!res.Ok) { ShowError(res.Error); return; }
         ShowError(null);
