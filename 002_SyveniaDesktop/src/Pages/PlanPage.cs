@@ -186,7 +186,7 @@ public partial class PlanPage : UserControl, IPage
         })
             .ToList();
         // 저장돼 있던 사람 중 요즘 하나도 안 보이는 사람도 남겨 둔다. 거기서 빼지 않는다.
-        rows.AddRange(saved.Where(h => !rows.Any(r => r.Name == h.Name))
+        rows.AddRange(saved.Where(h => !rows.Any(r => r.Name == h.Name || (h.DeviceId != null && r.DeviceId == h.DeviceId)))
             .Select(h => new HandlerRow { Name = h.Name, Picked = true, Duty = h.Duty }));
         // Rows are a plain List, which OnAddHandler and OnSave read back by casting ItemsSource.
         HandlerList.ItemsSource = rows;
@@ -387,6 +387,13 @@ public partial class PlanPage : UserControl, IPage
             var r = await Ipc.CallAsync("plan-evidence",
                     new PlanEvidenceArgs(row.P.Key))
                 .ConfigureAwait(true);
+            if (PeriodPick.SelectedItem is PeriodRow now && now.P.Key != row.P.Key)
+            {
+                _loadingEvidence = false;
+                await LoadEvidenceAsync();
+                return;
+            }
+
             // The key is recorded even on failure, so RefreshAsync and OnTab do not retry on their
             // own; the reload button does.
             _evidenceKey = row.P.Key;
@@ -492,7 +499,9 @@ public partial class PlanPage : UserControl, IPage
         }
 
         _evidenceKey = null;
+        var wasCheck = _tab == "check";
         SelectTab("check");
+        if (wasCheck) OnReload(sender, e);
     }
 
     // ---------- 근거 묶음으로 가기 ----------
