@@ -238,7 +238,7 @@ public partial class ScanPage : UserControl, IPage
         PreviewNone.Visibility = Visibility.Visible;
         PreviewIcon.Text = s.Icon;
         PreviewText.Text = s.M?.Downloaded == false ? "받는 중입니다" : "미리보기를 만드는 중…";
-        if (s.M?.Downloaded == false) return; // 아직 받는 중이다 — 미리보기도 만들지 않는다
+        if (s.M?.Downloaded == false) { _previewFor = null; return; } // 아직 받는 중이다 — 미리보기도 만들지 않는다
 
         // The second argument is true for own rows and false for inbox rows.
         var r = await Ipc.CallAsync("scan-preview", new ScanItemArgs(s.Id, s.M is not null));
