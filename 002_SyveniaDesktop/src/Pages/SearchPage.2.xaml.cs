@@ -163,7 +163,7 @@ public partial class SearchPage : UserControl, IPage
     private static void Launch(string path)
     {
         try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (Exception) { }
+        catch (Exception ex) { MessageBox.Show("파일을 열 수 없습니다.\n" + ex.Message, "열기", MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private void OnOpenTransfer(object sender, RoutedEventArgs e)
