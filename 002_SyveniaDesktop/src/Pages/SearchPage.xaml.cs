@@ -195,6 +195,7 @@ public partial class SearchPage : UserControl, IPage
         {
             await Task.WhenAny(opening, Task.Delay(300));
             if (opening.IsCompleted) break;
+            if (_openingTarget != "space:" + spacePath) continue;
 
             var transfers = (await Ipc.CallAsync("transfers", null))
                 .As<List<TransferView>>() ?? [];
@@ -221,6 +222,13 @@ public partial class SearchPage : UserControl, IPage
         }
         // A failure stays on screen for 4 seconds and a success for 1.5 seconds at 100%; after
         // that the banner is hidden only if no newer open has taken it.
+        if (_openingTarget != "space:" + spacePath)
+        {
+            if (error is not null)
+                MessageBox.Show(owner, $"‘{name}’을(를) 열지 못했습니다: {error}", "열기",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         if (error is not null)
         {
             ShowOpening($"‘{name}’을(를) 열지 못했습니다: {error}", 0, failed: true);
@@ -370,7 +378,11 @@ public partial class SearchPage : UserControl, IPage
             }
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"‘{Path.GetFileName(path)}’을(를) 열지 못했습니다: {ex.Message}", "열기",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     private void OnOpenTransfer(object sender, RoutedEventArgs e)
