@@ -98,7 +98,8 @@ public partial class WorkPage : UserControl, IPage
         FailsOnly.Visibility = IsLogon ? Visibility.Visible : Visibility.Collapsed;
         // Fails-only is sent as part of the query rather than filtered here, which is why toggling
         // it reloads.
-        var res = IsLogon
+        var logon = IsLogon;
+        var res = logon
             ? await Ipc.CallAsync("logon-log", new LogonQuery(from, to, FailsOnly.IsChecked == true))
             : await Ipc.CallAsync("work-report", new WorkQuery(from, to));
         // Stamped before Ok is checked, so a failed call still counts as recent while older cached
@@ -112,15 +113,15 @@ public partial class WorkPage : UserControl, IPage
             Notice(res.Error);
             return;
         }
-        if (IsLogon)
+        if (logon)
         {
             _logon = res.As<LogonView>();
-            ApplyLogon();
+            if (IsLogon) ApplyLogon();
         }
         else
         {
             _report = res.As<WorkReport>();
-            Apply();
+            if (!IsLogon) Apply();
         }
     }
 
@@ -141,8 +142,9 @@ public partial class WorkPage : UserControl, IPage
         _applying = true;
         PersonPick.Visibility = isAdmin && people.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
         PersonPick.ItemsSource = new[] { "모든 사람" }.Concat(people).ToList();
-        // Keeps the earlier choice if it is still in the new list; otherwise it shows everyone,
-        // though _person itself is not cleared here.
+        // Keeps the earlier choice if it is still in the new list; otherwise it clears _person
+        // and shows everyone.
+        if (_person != null && !people.Contains(_person)) _person = null;
         PersonPick.SelectedItem = _person != null && people.Contains(_person) ? _person : "모든 사람";
         _applying = false;
     }
