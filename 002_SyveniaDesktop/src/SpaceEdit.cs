@@ -104,9 +104,13 @@ public static class SpaceEdit
 
         // Starting from the downloaded file's write time means an untouched copy is never uploaded
         // by the idle tick.
-        var s = new Session { SpacePath = spacePath, LocalPath = local,
+        var s = new Session { SpacePath = spacePath, OpenedPath = spacePath, LocalPath = local,
             BaseVersion = version, LastUploadedWrite = File.GetLastWriteTimeUtc(local) };
-        Sessions[spacePath] = s;
+        if (!Sessions.TryAdd(spacePath, s))
+        {
+            Launch(local);  // 그 사이 다른 열기가 먼저 등록했다
+            return null;
+        }
 
         // Watches only this one file name, so other files in the same folder do not trigger
         // uploads.
@@ -198,7 +202,7 @@ public static class SpaceEdit
             if (r.Conflict)
             {
                 Notice?.Invoke("다른 사람이 먼저 저장했습니다", $"덮어쓰지 않고 ‘{Path.GetFileName(r.SavedPath)}’ 로 저장했습니다.");
-                // The session now follows the renamed copy for later uploads and for unlocking.
+                // The session now follows the renamed copy for later uploads; EndAsync unlocks both paths.
                 s.SpacePath = r.SavedPath;  // 이어서 저장할 경로도 새 이름으로
             }
             else Notice?.Invoke("공용 공간에 저장했습니다", $"{Path.GetFileName(s.SpacePath)}");
@@ -269,10 +273,12 @@ public static class SpaceEdit
     /// </summary>
     static async Task EndAsync(Session s)
     {
-        Sessions.TryRemove(s.SpacePath, out _);
+        Sessions.TryRemove(s.OpenedPath, out _);
         s.Timer?.Dispose();
         s.Watcher?.Dispose();
         await Ipc.CallAsync("space-unlock", s.SpacePath);
+        if (!string.Equals(s.OpenedPath, s.SpacePath, StringComparison.OrdinalIgnoreCase))
+            await Ipc.CallAsync("space-unlock", s.OpenedPath);
     }
 
     /// <summary>
@@ -281,6 +287,7 @@ public static class SpaceEdit
     sealed class Session
     {
         public required string SpacePath;
+        public string OpenedPath = "";
         public required string LocalPath;
         public long BaseVersion;
         public DateTime LastUploadedWrite;
