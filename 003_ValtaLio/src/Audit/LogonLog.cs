@@ -347,6 +347,11 @@ public sealed class LogonLog(CompanyStore company, PeerNetwork peers, ILogger<Lo
     /// </summary>
     private Microsoft.Data.Sqlite.SqliteConnection Open()
     {
+        if (!_dbReady)
+        {
+            Directory.CreateDirectory(AppInfo.DataDir);
+        }
+
         var db = new SqliteConnection(_conn);
         db.Open();
 
@@ -354,8 +359,6 @@ public sealed class LogonLog(CompanyStore company, PeerNetwork peers, ILogger<Lo
         {
             return db;
         }
-
-        Directory.CreateDirectory(AppInfo.DataDir);
 
         using var cmd = db.CreateCommand();
         // WAL journaling is set with the schema. The day index serves Query's date-range filter.
