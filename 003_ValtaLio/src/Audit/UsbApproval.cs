@@ -124,6 +124,7 @@ public sealed class UsbApproval(
         List<(string path, Stream stream)> files, string reason, CancellationToken ct) {
 
         var out_ = new List<UsbFile>();
+        try {
         foreach (var (path, stream) in files) {
             await using (stream) {
                 // Length is read before hashing, and hashing reads the stream to its end before it
@@ -132,6 +133,9 @@ public sealed class UsbApproval(
                     Path.GetFileName(path), path, stream.Length,
                     Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, ct))));
             }
+        }
+        } finally {
+            foreach (var (_, s) in files) await s.DisposeAsync();
         }
         var me = Me();
         // The id is "usb-" plus 16 hex characters, 20 in all, which fits the 8 to 40 length check
