@@ -542,8 +542,9 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
                     {
                         throw new IOException(await PeerNetwork.ErrorText(putMan, ct));
                     }
-                    (await peers.PeerRequestAsync(h.DeviceId, HttpMethod.Post, "/p2p/backup/keep",
-                        JsonContent.Create(new BackupIdsWire(held.Select(e => e.Id).ToList()), null, Signing.Json), ct, false)).EnsureSuccessStatusCode();
+                    using var keep = await peers.PeerRequestAsync(h.DeviceId, HttpMethod.Post, "/p2p/backup/keep",
+                        JsonContent.Create(new BackupIdsWire(held.Select(e => e.Id).ToList()), null, Signing.Json), ct, false);
+                    keep.EnsureSuccessStatusCode();
                     // The sync time is stamped only after blobs, manifest and keep list have all
                     // gone through for this holder.
                     using (_gate.EnterScope())
