@@ -51,6 +51,7 @@ public sealed class HandoverWorker
         public DateTimeOffset? FinishedAt;
         public readonly List<HandoverFile> Files = [];
         public readonly List<HandoverFailure> Failed = [];
+        public readonly HashSet<string> FailedKeys = new(StringComparer.OrdinalIgnoreCase);
         public int Total, Copied, Skipped;
         public long TotalBytes, CopiedBytes;
         public bool Running = true;
@@ -115,9 +116,10 @@ public sealed class HandoverWorker
                 // job has failures.
                 if (_job is not { } last || last.DeviceId != deviceId || last.Failed.Count == 0)
                     throw new InvalidOperationException("다시 받을 실패한 파일이 없습니다.");
-                // Failed paths are collected case-insensitively before Failed is cleared. RunAsync
-                // keeps only list entries whose Path is in this set.
-                only = last.Failed.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                // Failed share and path keys are collected case-insensitively before Failed is
+                // cleared. RunAsync keeps only list entries whose share and Path are in this set.
+                only = new HashSet<string>(last.FailedKeys, StringComparer.OrdinalIgnoreCase);
+                last.FailedKeys.Clear();
                 last.Failed.Clear();
                 last.Running = true;
                 last.Manifest = null;
@@ -189,7 +191,7 @@ public sealed class HandoverWorker
             using var res = await _peers.PeerRequestAsync(job.DeviceId, HttpMethod.Get, "/p2p/handover/files", null, CancellationToken.None);
             if (!res.IsSuccessStatusCode) throw new InvalidOperationException(await PeerNetwork.ErrorText(res, CancellationToken.None));
             var list = (await res.Content.ReadFromJsonAsync<HandoverFilesWire>(Signing.Json))!;
-            var todo = list.Files.Where(f => only is null || only.Contains(f.Path)).ToList();
+            var todo = list.Files.Where(f => only is null || only.Contains(f.ShareId + "\n" + f.Path)).ToList();
 
             // 공유 → 받을 폴더.
             var dirs = new Dictionary<string, string>();
@@ -231,7 +233,7 @@ public sealed class HandoverWorker
                     catch (Exception e) { Fail(job, f.Path, f.Size, e.Message); cr = null; break; }
                 }
                 // A failed file is skipped and the loop goes on with the next one.
-                if (cr is null) continue;
+                if (cr is null) { lock (_gate) job.FailedKeys.Add(f.ShareId + "\n" + f.Path); continue; }
                 lock (_gate)
                 {
                     job.Copied++;
