@@ -14,6 +14,10 @@ public sealed class PeerBackupTests
     static object? Private(object o, string name, params object[] args) =>
         o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(o, args);
 
+    // A damaged legacy secret is kept as it was, so the backup start that upgrades it goes on.
+    [Fact]
+    public void DamagedLegacySecretIsKeptUnchanged() => Assert.Equal("손상된 값!", Protect.Upgrade("손상된 값!"));
+
     [Fact]
     public async Task FolderBackedUpToOtherPcAndRestored()
     {

@@ -53,5 +53,6 @@ public static class Protect
         if (!IsLegacy(sealedText)) return sealedText;
         try { return Seal(Open(sealedText)); }
         catch (CryptographicException) { return sealedText; }
+        catch (System.FormatException) { return sealedText; }
     }
 }
