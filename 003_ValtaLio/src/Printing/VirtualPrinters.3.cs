@@ -122,8 +122,10 @@ public sealed partial class VirtualPrinters : BackgroundService
         // 1. 온라인 동료에게 프린터 목록을 묻습니다 — 꺼진 동료는 마지막 목록을 그대로 둡니다.
         var found = new List<RemotePrinter>();
         var reachable = new HashSet<string>();
+        var current = new HashSet<string>();
         foreach (var p in _peers.Peers().Where(p => !p.IsSelf && !p.Revoked))
         {
+            current.Add(p.DeviceId);
             List<string> names;
             if (p.Online)
             {
@@ -156,9 +158,10 @@ public sealed partial class VirtualPrinters : BackgroundService
 
         if (CanManagePrinters())
         {
-            // 2. 사라진 것은 지웁니다(상대가 온라인일 때만, 프린터 관리 권한이 있을 때만).
-            var gone = _made.Where(m => reachable.Contains(m.DeviceId)
-                                        && !found.Any(f => f.DeviceId == m.DeviceId && f.Name == m.Remote)).ToList();
+            // 2. 사라진 것은 지웁니다(상대가 온라인이거나 더는 유효한 동료가 아닐 때, 프린터 관리 권한이 있을 때만).
+            var gone = _made.Where(m => (reachable.Contains(m.DeviceId)
+                                        && !found.Any(f => f.DeviceId == m.DeviceId && f.Name == m.Remote))
+                                        || !current.Contains(m.DeviceId)).ToList();
             await RemoveAsync(gone);
 
             // 3. 없는 것은 만듭니다.
