@@ -613,7 +613,8 @@ public sealed class ScanInbox : BackgroundService
                 using var s = new Windows.Storage.Streams.InMemoryRandomAccessStream();
                 await page.RenderToStreamAsync(s, new Windows.Data.Pdf.PdfPageRenderOptions { DestinationWidth = 640 });
                 await using var rs = s.AsStreamForRead();
-                bmp = new System.Drawing.Bitmap(rs);
+                using var src = new System.Drawing.Bitmap(rs);
+                bmp = new System.Drawing.Bitmap(src);
             }
             else
             {
