@@ -76,6 +76,10 @@ public sealed class SpaceHandoverTests
             Assert.Equal(name, (await Post<SpaceTrashRestoreResult>("/p2p/space/trash-restore", new SpacePathWire(item.Id))).RestoredPath);
             Assert.Equal("v2", File.ReadAllText(Path.Combine(space.Root!, name)));
 
+            // An upload cut off before its end leaves no part file in the space.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => space.PutAsync("끊김.txt", new MemoryStream(new byte[64]), 0, "이직원", new CancellationToken(true)));
+            Assert.Empty(Directory.GetFiles(space.Root!, "*.part", SearchOption.AllDirectories));
+
             var rows = audit.Query(since).Where(e => e.Target.Contains(name) && e.DeviceId == b.File.DeviceId).Select(e => e.Action).ToList();
             Assert.Equal(["space-delete", "space-download", "space-trash-restore", "space-upload"], rows.Distinct().Order(StringComparer.Ordinal));
         }

@@ -234,6 +234,7 @@ public sealed class SharedSpace : IDisposable
         }
         catch (Exception ex) when (ex is ArgumentException or IOException)
         {
+            _log.LogError(ex, "공용 공간 변경 감시를 시작하지 못했습니다: {Root}", root);
         }
         // Runs even when the watcher could not be created, so the index still fills. It runs in
         // the background, so the constructor and Setup return before it ends and search sees a
@@ -617,6 +618,8 @@ public sealed class SharedSpace : IDisposable
         var temp = Path.Combine(Root!, MetaDir, $"upload-{Guid.NewGuid():N}.part");
         // The temp file is under the meta folder, on the same volume as the target, so the final
         // File.Move is a rename. CreateNew with a fresh GUID name never opens an existing file.
+        try
+        {
         await using (var dst = new FileStream(temp, FileMode.CreateNew, FileAccess.Write,
             FileShare.None, 256 * 1024, FileOptions.Asynchronous))
         {
@@ -655,6 +658,13 @@ public sealed class SharedSpace : IDisposable
             if (replaced) CountChange();
             // The returned version is what the client passes as baseVersion on its next upload.
             return new(RelOf(full), VersionOf(full), forked);
+        }
+        }
+        finally
+        {
+            // After a successful move the temp name no longer exists and this does nothing.
+            try { File.Delete(temp); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }
 
@@ -1034,10 +1044,16 @@ public sealed class SharedSpace : IDisposable
         var key = Key(rel);
         // Another device's unexpired lock wins and its user is returned. Otherwise the entry is
         // written, which renews the caller's own lock or replaces an expired one.
-        if (_locks.TryGetValue(key, out var cur) && cur.Expires > DateTimeOffset.UtcNow && cur.Device != deviceId)
-            return cur.User;
-        _locks[key] = (user, deviceId, DateTimeOffset.UtcNow + LockTtl);
-        return null;
+        string? holder = null;
+        _locks.AddOrUpdate(key,
+            _ => { holder = null; return (user, deviceId, DateTimeOffset.UtcNow + LockTtl); },
+            (_, cur) =>
+            {
+                if (cur.Expires > DateTimeOffset.UtcNow && cur.Device != deviceId) { holder = cur.User; return cur; }
+                holder = null;
+                return (user, deviceId, DateTimeOffset.UtcNow + LockTtl);
+            });
+        return holder;
     }
 
     public void Unlock(string rel, string deviceId)
