@@ -41,7 +41,7 @@ public sealed partial class VirtualPrinters : BackgroundService
                 var rawId = Guid.NewGuid();
                 // The job Id is the first 10 hex digits of a new GUID.
                 var stem = rawId.ToString("N")[..10];
-                // 이름은 인쇄 시작 때 잡아 둔 값을 씁니다 (A1).
+                // 이름은 인쇄 시작 때 잡아 둔 값을 씁니다.
                 _jobNames.TryRemove(f, out var iq);
                 // The name CaptureJob stored is taken out of _jobNames just above, so the port's
                 // next print starts without it; titles are then cut to 120 characters.

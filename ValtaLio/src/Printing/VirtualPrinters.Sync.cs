@@ -73,7 +73,7 @@ public sealed partial class VirtualPrinters : BackgroundService
         {
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
-        // 새 인쇄가 들어오면 그 순간에 (A1) — 문서 이름을 그때 읽어 둡니다.
+        // 새 인쇄가 들어오면 그 순간에 — 문서 이름을 그때 읽어 둡니다.
         watcher.Created += (_, e) => { CaptureJob(e.FullPath); _wake.Release(); };
         watcher.Changed += (_, _) => _wake.Release();
         watcher.EnableRaisingEvents = true;
@@ -134,7 +134,7 @@ public sealed partial class VirtualPrinters : BackgroundService
                     var r = await _peers.PeerRequestAsync(p.DeviceId, HttpMethod.Get, "/p2p/printers", null, ct);
                     // A refusing peer adds no names and is not marked reachable, so its existing
                     // virtual printers are neither listed nor removed.
-                    if (!r.IsSuccessStatusCode) continue;   // RB1: 답이 있고 거절 — 기존 가상 프린터는 그대로
+                    if (!r.IsSuccessStatusCode) continue;   // 답이 있고 거절 — 기존 가상 프린터는 그대로
                     var info = await r.Content.ReadFromJsonAsync<RemotePrinterWire>(Signing.Json, ct);
                     // At most 50 distinct names that pass IsSafePrinterName.
                     names = (info?.Printers ?? []).Where(IsSafePrinterName).Distinct().Take(50).ToList();
@@ -144,7 +144,7 @@ public sealed partial class VirtualPrinters : BackgroundService
             }
             else
             {
-                // 꺼진 동료: 지우지 않고 마지막 목록으로 걸러 둡니다 (I2).
+                // 꺼진 동료: 지우지 않고 마지막 목록으로 걸러 둡니다.
                 names = _made.Where(m => m.DeviceId == p.DeviceId).Select(m => m.Remote).ToList();
             }
             foreach (var name in names)

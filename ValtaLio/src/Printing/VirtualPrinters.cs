@@ -14,7 +14,7 @@ namespace ValtaLio.Printing;
 
 public sealed partial class VirtualPrinters
 {
-    /// <summary>최근 인쇄 — 시간순. 보낸 것도, 받은 것도 적힙니다 (D2).</summary>
+    /// <summary>최근 인쇄 — 시간순. 보낸 것도, 받은 것도 적힙니다.</summary>
     public List<PrintJobView> SentJobs() => [..
         _sent.Values.OrderByDescending(x => x.At).Take(20).Select(s => new PrintJobView(
             s.Id, s.Title, s.Printer, s.Owner, s.State, s.At, null, true,
@@ -131,7 +131,7 @@ public sealed partial class VirtualPrinters
         foreach (var h in _sent.Values.Where(s => DateTimeOffset.UtcNow - s.At > TimeSpan.FromDays(1)))
             _sent.TryRemove(h.Id, out _);
     }
-    /// <summary>네트워크에서 찾은 공유 프린터 — (A3) 이 PC 에서도 Syvenia 프린터가 보입니다.</summary>
+    /// <summary>네트워크에서 찾은 공유 프린터 — 이 PC 에서도 Syvenia 프린터가 보입니다.</summary>
     public List<RemotePrinter> Remote => _remote;
 
     /// <summary>상태를 다시 맞춥니다 — 정책 받은 뒤, 프린터 변경 직후, 또는 동료 오프라인 전환 시.</summary>
