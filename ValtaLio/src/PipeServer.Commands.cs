@@ -765,7 +765,7 @@ public sealed partial class PipeServer : BackgroundService
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 if (paths.Count == 0) return Fail("반출할 파일을 골라 주세요.");
-                if (paths.Count > 50) return Fail("한 번에 50개까지 요청할 수 있습니다.");
+                if (paths.Count > UsbApproval.MaxFiles) return Fail("한 번에 50개까지 요청할 수 있습니다.");
                 var streams = new List<(string, Stream)>();
                 string? bad = null;
                 pipe.RunAsClient(() =>

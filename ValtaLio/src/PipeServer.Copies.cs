@@ -38,7 +38,7 @@ public sealed partial class PipeServer : BackgroundService
         }
         // The saved mark is recorded only when both flags hold; otherwise the file is still
         // written but not marked.
-        if (mine && keep) this.td.MarkSaved(id, targetPath);
+        if (mine && keep) scanInbox.MarkSaved(id, targetPath);
         return Data(targetPath);
     }
 
@@ -88,18 +88,18 @@ public sealed partial class PipeServer : BackgroundService
     // ── 백업 복구 훈련: 외장 디스크 ──
     async Task<IpcResponse> RunExternalDrillAsync(IpcJob job, ExternalBackup.DrillPlan plan, FileStream target, string path, string by)
     {
-        var result = await this.sx.RunDrillAsync(plan, target, path, by, job, this._stopping);
+        var result = await this._external.RunDrillAsync(plan, target, path, by, job, this._stopping);
         // When File is null the device id falls back to an empty string rather than failing the
         // drill record.
-        this.ss.Add(this.sj.File?.DeviceId ?? "", by, "backup-drill", "외장 디스크 " + plan.Label + " · " + result.Summary, 0L);
+        access.Add(this._company.File?.DeviceId ?? "", by, "backup-drill", "외장 디스크 " + plan.Label + " · " + result.Summary, 0L);
         return Data(result);
     }
 
     // ── 백업 복구 훈련: PC끼리 백업 ──
     async Task<IpcResponse> RunPeerDrillAsync(IpcJob job, PeerBackup.DrillPlan plan, FileStream target, string path, string by)
     {
-        var result = await this.sy.RunDrillAsync(plan, target, path, job, this._stopping);
-        this.ss.Add(this.sj.File?.DeviceId ?? "", by, "backup-drill", "PC끼리 백업 (" + plan.HolderName + "님 PC 에 맡김) · " + result.Summary, 0L);
+        var result = await this._peerBack.RunDrillAsync(plan, target, path, job, this._stopping);
+        access.Add(this._company.File?.DeviceId ?? "", by, "backup-drill", "PC끼리 백업 (" + plan.HolderName + "님 PC 에 맡김) · " + result.Summary, 0L);
         return Data(result);
     }
 
@@ -186,7 +186,7 @@ public sealed partial class PipeServer : BackgroundService
         var staged = Guid.NewGuid().ToString("N");
         await using (var source = new ProgressStream(opened, job))
         {
-            await using (var outbox = File.Create(Path.Combine(this.so.OutboxDir, staged)))
+            await using (var outbox = File.Create(Path.Combine(messages.OutboxDir, staged)))
             {
                 await source.CopyToAsync(outbox, this._stopping);
             }
@@ -194,7 +194,7 @@ public sealed partial class PipeServer : BackgroundService
         // The size is read from the staged file after its stream has closed, so it counts every
         // copied byte.
         return await SendAsync(a, text, room, to, Path.GetFileName(a.FilePath),
-            new FileInfo(Path.Combine(this.so.OutboxDir, staged)).Length, staged, self, this._stopping);
+            new FileInfo(Path.Combine(messages.OutboxDir, staged)).Length, staged, self, this._stopping);
     }
 
     static bool EnsureFolder(string path)
@@ -214,7 +214,7 @@ public sealed partial class PipeServer : BackgroundService
 
     async Task<(Stream, long)> OpenSpaceAsync(string path, Action<long> setVersion)
     {
-        var (stream, length, version) = await this.sr.OpenAsync(path, CancellationToken.None);
+        var (stream, length, version) = await this._spaceClient.OpenAsync(path, CancellationToken.None);
         // The version leaves through the callback because the returned tuple carries only the
         // stream and its length.
         setVersion(version);
@@ -226,7 +226,7 @@ public sealed partial class PipeServer : BackgroundService
         job.Text = "올리는 중";
         job.Expect(opened.Length);
         await using var source = new ProgressStream(opened, job);
-        var result = await this.sr.PutAsync(a.Path, source, a.BaseVersion, this._stopping);
+        var result = await this._spaceClient.PutAsync(a.Path, source, a.BaseVersion, this._stopping);
         return Data(result);
     }
 }

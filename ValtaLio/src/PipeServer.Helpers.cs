@@ -3,7 +3,7 @@
  * whose signatures fit LINQ calls over audit, print, destroy, chat, plan and asset records, plus
  * file helpers that report failure as a return value instead of throwing. The USB flow opens
  * source files first, then wraps them in ProgressStream tied to an IpcJob. Each wrapped operation
- * calls job.Expect with the total byte length before handing streams to tc, so progress is
+ * calls job.Expect with the total byte length before handing streams to usb, so progress is
  * measured against that total.
  */
 using System.Text;
@@ -129,16 +129,16 @@ public sealed partial class PipeServer : BackgroundService
     static bool JoinOf(JoinRequestView x, IpcRequest req) => x.RequestId == req.Arg;
     static bool IsChecked(PolicyDevice x, IpcRequest req) => x.DeviceId == req.Arg;
     static bool Live(PolicyDevice x, IpcRequest req) => x.DeviceId == req.Arg && !x.Revoked;
-    string NameOf(string d) => sj.NameOf(d);
+    string NameOf(string d) => _company.NameOf(d);
     /// <summary>
-    /// Tolerates a missing File by comparing against null; the four below read sj.File directly and
+    /// Tolerates a missing File by comparing against null; the four below read _company.File directly and
     /// need it loaded.
     /// </summary>
-    bool MineNow(PolicyDevice d) => d.DeviceId == sj.File?.DeviceId;
-    bool PeerDevId(PolicyDevice d) => d.DeviceId == sj.File.DeviceId;
-    bool DeviceId(PolicyDevice d) => d.DeviceId == sj.File.DeviceId;
-    bool SelfNow(PolicyDevice d) => d.DeviceId == sj.File.DeviceId;
-    bool Adopted(PolicyDevice d) => d.DeviceId == sj.File.DeviceId;
+    bool MineNow(PolicyDevice d) => d.DeviceId == _company.File?.DeviceId;
+    bool PeerDevId(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool DeviceId(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool SelfNow(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool Adopted(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
 
     /// <summary>
     /// Probes access by reading at most one entry; access or IO errors give false, while other
@@ -200,7 +200,7 @@ public sealed partial class PipeServer : BackgroundService
     {
         job.Text = "파일 확인 중";
         job.Expect(streams.Sum(StreamLen));
-        var view = await tc.RequestAsync(
+        var view = await usb.RequestAsync(
             streams.Select(x => (x.Item1, (Stream)new ProgressStream(x.Item2, job))).ToList(),
             reason, _stopping);
         return Data(view);
@@ -213,7 +213,7 @@ public sealed partial class PipeServer : BackgroundService
     Dictionary<string, FileStream> OpenForCopy(UsbCopyArgs a)
     {
         var opened = new Dictionary<string, FileStream>();
-        foreach (var p in tc.PathsOf(a.Id))
+        foreach (var p in usb.PathsOf(a.Id))
         {
             try
             {
@@ -235,7 +235,7 @@ public sealed partial class PipeServer : BackgroundService
         {
             // Removing on lookup hands each stream out once; an unknown or already used path
             // yields null.
-            var result = await tc.CopyAsync(a, path => opened.Remove(path, out var s) ? new ProgressStream(s, job) : null, _stopping);
+            var result = await usb.CopyAsync(a, path => opened.Remove(path, out var s) ? new ProgressStream(s, job) : null, _stopping);
             return Data(result);
         }
         finally

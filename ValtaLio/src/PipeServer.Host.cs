@@ -30,19 +30,15 @@ public sealed partial class PipeServer(
     LogonLog logons, WorkLog workLog, ManagePlan plan, HandoverWorker handover, DestroyLog destroy,
     DiskMonitor disks, IpcJobs jobs, ILogger<PipeServer> log) : BackgroundService
 {
-    private readonly CompanyStore _company = company, sj = company;
+    private readonly CompanyStore _company = company;
     private readonly PeerNetwork _p2p = network;
-    private readonly SpaceClient _spaceClient = space, sr = space;
+    private readonly SpaceClient _spaceClient = space;
     private readonly SharedSpace _space = spaceService;
-    private readonly ScanInbox td = scanInbox;
-    private readonly PeerBackup _peerBack = backup, sy = backup;
+    private readonly PeerBackup _peerBack = backup;
     private readonly ManagePlan _plan = plan;
     private readonly PcChecks _check = pcCheck;
-    private readonly MessageStore so = messages;
-    private readonly ExternalBackup _external = externalBackup, sx = externalBackup;
-    private readonly UsbApproval tc = usb;
+    private readonly ExternalBackup _external = externalBackup;
     private readonly DiskMonitor _disks = disks;
-    private readonly AccessLog ss = access;
     private readonly LogonLog _log = logons;
     private CancellationToken _stopping;
 
