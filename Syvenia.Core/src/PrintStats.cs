@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace Syvenia.Core;
 
-/// <summary>화면이 기다리는 묶음 — 프린터 탭의 표가 쓴다 (§13)</summary>
+/// <summary>화면이 기다리는 묶음 — 프린터 탭의 표가 쓴다</summary>
 public sealed record PrintLogView(
     List<AccessEntry> Entries,
     bool Company,

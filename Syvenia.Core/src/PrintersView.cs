@@ -7,8 +7,8 @@ public sealed record PrintersView(
     List<PrintJobView> Jobs,
     string Notice);
 
-/// <summary>LocalPrinters.ClearQueue의 인자 (§16·§23) — remote{ target, printer, restart } 계약의 로컬 형상.</summary>
+/// <summary>LocalPrinters.ClearQueue의 인자 — remote{ target, printer, restart } 계약의 로컬 형상.</summary>
 public sealed record ClearQueueArgs(string Printer, bool RestartSpooler);
 
-/// <summary>LocalPrinters.SetShare(+AckPending.Set)의 인자 (§16.3·§23) — share{ printer, shared } 계약의 로컬 형상.</summary>
+/// <summary>LocalPrinters.SetShare(+AckPending.Set)의 인자 — share{ printer, shared } 계약의 로컬 형상.</summary>
 public sealed record SetPrinterShareArgs(string Name, bool Shared);

@@ -1,6 +1,6 @@
 namespace Syvenia.Core;
 
-/// <summary>workping의 상태 한 줄 (§49)</summary>
+/// <summary>workping의 상태 한 줄</summary>
 public sealed record WorkPing(string State);
 
 /// <summary>표에 그릴 하루</summary>
