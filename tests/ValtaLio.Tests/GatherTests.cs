@@ -27,21 +27,21 @@ public sealed class GatherTests
     [Fact]
     public async Task DestroyLogOfOtherPcIsGatheredAndConfirmedOnAdmin()
     {
-        var (mineA, mineB) = (new DestroyLog(new AccessLog()), new DestroyLog(new AccessLog()));
-        var (a, b, netA, _, off) = await Company(s => s.AddSingleton(mineB));
+        var (logA, logB) = (new DestroyLog(new AccessLog()), new DestroyLog(new AccessLog()));
+        var (a, b, netA, _, off) = await Company(s => s.AddSingleton(logB));
         var where = "스캔함\\" + Guid.NewGuid().ToString("N");
-        mineB.Start("스캔함", "명단.pdf", where, false, 1, 10, b.File!.DeviceId, "이직원", "보관 기간 끝", "");
+        logB.Start("스캔함", "명단.pdf", where, false, 1, 10, b.File!.DeviceId, "이직원", "보관 기간 끝", "");
 
-        var view = await mineA.CompanyAsync(netA, NameOf(a), 0, default);
+        var view = await logA.CompanyAsync(netA, NameOf(a), 0, default);
         var e = view.Items.Single(i => i.OriginalPath == where);
         Assert.Equal((NameOf(b), "완료"), (e.PcName, e.State));
         Assert.Equal([off], view.MissingPcs);
 
         // The confirmation is kept on the admin PC and shows on the other PC's entry.
-        mineA.ConfirmEntry(e, "김확인", a.File!.DeviceId, "김관리");
-        view = await mineA.CompanyAsync(netA, NameOf(a), 0, default);
+        logA.ConfirmEntry(e, "김확인", a.File!.DeviceId, "김관리");
+        view = await logA.CompanyAsync(netA, NameOf(a), 0, default);
         Assert.Equal("김확인", view.Items.Single(i => i.Id == e.Id).ConfirmedBy);
-        Assert.Null(mineB.List(0).Single(i => i.Id == e.Id).ConfirmedBy);
+        Assert.Null(logB.List(0).Single(i => i.Id == e.Id).ConfirmedBy);
     }
 
     [Fact]
