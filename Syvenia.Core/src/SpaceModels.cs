@@ -5,7 +5,7 @@ namespace Syvenia.Core;
 //
 // The serialized field/property names are a WIRE PROTOCOL. They are snake_case JSON
 // and must not be renamed or restructured. A new field may be added; an existing one
-// never changes name or convention. See SYVENIA_V0.3_DESIGN.md §9.1.
+// never changes name or convention.
 // ---------------------------------------------------------------------------
 
 /// <summary>
