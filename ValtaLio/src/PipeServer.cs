@@ -20,7 +20,7 @@ namespace ValtaLio;
 /// <summary>명령 채널 — 전부 여기서. UI는 로컬 주문서, 회사일은 회사 PC가 준다.</summary>
 public sealed partial class PipeServer : BackgroundService
 {
-    /// <summary>⑩ 로그인 기록 — All은 관리자만, 직원에게 자기 PC 것만.</summary>
+    /// <summary>로그인 기록 — All은 관리자만, 직원에게 자기 PC 것만.</summary>
     private async Task<LogonView> LogonViewAsync(LogonQuery q, bool all, CancellationToken ct)
     {
         var enabled = _company.Rules.LogonLog;
@@ -53,7 +53,7 @@ public sealed partial class PipeServer : BackgroundService
         return new LogonView(enabled, _company.IsAdmin, rows, LogonText.Bursts(rows), notes, why);
     }
 
-    /// <summary>④ 백업 뷰 — 관리자는 회사에 들어가 있을 때 다른 PC의 디스크 상태(disk-health)도 PC별로 받는다.</summary>
+    /// <summary>백업 뷰 — 관리자는 회사에 들어가 있을 때 다른 PC의 디스크 상태(disk-health)도 PC별로 받는다.</summary>
     private async Task<BackupView> BackupViewAsync(bool full, CancellationToken ct)
     {
         List<PcDisks>? peers = null;
@@ -86,7 +86,7 @@ public sealed partial class PipeServer : BackgroundService
             _peerBack.DrillAt, _peerBack.DrillResult, _peerBack.DrillOk);
     }
 
-    /// <summary>⌘ 관리계획서 본문 — 유료 기능이 막혀 있어도 회사 이름과 사람 목록은 보여 준다.</summary>
+    /// <summary>관리계획서 본문 — 유료 기능이 막혀 있어도 회사 이름과 사람 목록은 보여 준다.</summary>
     private PlanView PlanViewNow()
     {
         var policy = _company.Policy;
