@@ -26,7 +26,7 @@ public sealed partial class PipeServer : BackgroundService
     static bool PermDevice(AccessEntry x) => x.Action == "perm-device";
     static bool AccOut(AccessEntry x) => x.Action == "usb-copy";
     static System.DateTimeOffset AccOutAt(AccessEntry x) => x.At;
-    static bool AccPrnUsb(AccessEntry x) => PrintText.IsPrint(x.Action);
+    static bool AccPrn(AccessEntry x) => PrintText.IsPrint(x.Action);
     static bool AccPrnOut(AccessEntry x) => PrintText.IsPrint(x.Action);
     static bool AccPrnAfter(AccessEntry x) => AuditRules.AfterHours(x.At);
     static System.DateTimeOffset AccPrnAfterAt(AccessEntry x) => x.At;
@@ -79,15 +79,15 @@ public sealed partial class PipeServer : BackgroundService
     /// <summary>
     /// A receipt counts here while ReadAt is unset, whatever its Delivered flag says.
     /// </summary>
-    static bool IsFail(Receipt r) => !r.ReadAt.HasValue;
+    static bool IsUnread(Receipt r) => !r.ReadAt.HasValue;
 
     static string KeyOf(PlanCheckMark m) => m.Key;
-    static string HKey(System.Linq.IGrouping<string, PlanCheckMark> g) => g.Key;
+    static string GroupKey(System.Linq.IGrouping<string, PlanCheckMark> g) => g.Key;
     /// <summary>
     /// Takes the last mark in each group, so the latest mark depends on the source order being
     /// chronological.
     /// </summary>
-    static PlanCheckMark HLatest(System.Linq.IGrouping<string, PlanCheckMark> g) => g.Last();
+    static PlanCheckMark LatestMark(System.Linq.IGrouping<string, PlanCheckMark> g) => g.Last();
     static string TitleOf(PlanEvidenceItem i) => i.Title;
 
     static string DeviceOf(PeerView p) => p.DeviceId;
@@ -104,8 +104,8 @@ public sealed partial class PipeServer : BackgroundService
     static bool IsOut(StoredMessage m) => m.Outgoing;
     static string MidOf(StoredMessage m) => m.Id;
     static bool Arrived(Receipt r) => r.Delivered;
-    static bool Seen2(Receipt r) => r.Delivered;
-    static bool StillFail(Receipt r) => !r.ReadAt.HasValue;
+    static bool WasDelivered(Receipt r) => r.Delivered;
+    static bool StillUnread(Receipt r) => !r.ReadAt.HasValue;
     static int UnreadOf(ConversationView c) => c.Unread;
 
     static bool Danger(CheckItem i) => i.Level == "위험";
@@ -115,7 +115,7 @@ public sealed partial class PipeServer : BackgroundService
     /// </summary>
     static bool HasCaution(AssetRow a) =>
         a.Check is { } c && !c.Items.Any(Danger) && c.Items.Any(i => i.Level == "주의");
-    static bool NotAdmin(AssetRow a) => a.Check == null;
+    static bool NotChecked(AssetRow a) => a.Check == null;
     /// <summary>
     /// Dereferences Check, so it expects rows that already passed HasDanger.
     /// </summary>
@@ -127,7 +127,7 @@ public sealed partial class PipeServer : BackgroundService
     /// excludes revoked devices.
     /// </summary>
     static bool JoinOf(JoinRequestView x, IpcRequest req) => x.RequestId == req.Arg;
-    static bool IsChecked(PolicyDevice x, IpcRequest req) => x.DeviceId == req.Arg;
+    static bool IsArgDevice(PolicyDevice x, IpcRequest req) => x.DeviceId == req.Arg;
     static bool Live(PolicyDevice x, IpcRequest req) => x.DeviceId == req.Arg && !x.Revoked;
     string NameOf(string d) => _company.NameOf(d);
     /// <summary>
@@ -135,10 +135,10 @@ public sealed partial class PipeServer : BackgroundService
     /// need it loaded.
     /// </summary>
     bool MineNow(PolicyDevice d) => d.DeviceId == _company.File?.DeviceId;
-    bool PeerDevId(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
-    bool DeviceId(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool IsThisDevice(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool IsOwnDevice(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
     bool SelfNow(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
-    bool Adopted(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
+    bool IsThisPc(PolicyDevice d) => d.DeviceId == _company.File.DeviceId;
 
     /// <summary>
     /// Probes access by reading at most one entry; access or IO errors give false, while other

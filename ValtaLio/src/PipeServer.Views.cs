@@ -69,7 +69,7 @@ public sealed partial class PipeServer
             Recipients = receipts.GetValueOrDefault(m.Id)?.Count ?? 0,
             DeliveredCount = receipts.GetValueOrDefault(m.Id)?.Count(Arrived) ?? 0,
             ReadCount = receipts.GetValueOrDefault(m.Id)?.Count(r => r.ReadAt.HasValue) ?? 0,
-            UnreadNames = receipts.GetValueOrDefault(m.Id)?.Where(StillFail).Select(r => NameOf(r.Device)).ToList(),
+            UnreadNames = receipts.GetValueOrDefault(m.Id)?.Where(StillUnread).Select(r => NameOf(r.Device)).ToList(),
         }).ToList();
         var alert = messages.LatestUnreadNotice() is { } n
             ? new NoticeAlert(n.Id, n.Peer, messages.GetRoom(n.Peer)?.Name ?? "", NameOf(n.Sender ?? n.Peer), n.Text,
@@ -136,7 +136,7 @@ public sealed partial class PipeServer
                 e.Where(PermGrant).OrderBy(PermAt).Select(x => $"{x.At.ToLocalTime():MM-dd} {x.UserName}: {x.Target}")),
             Item("usb", "USB 반출", e.Count(AccOut), "look", "access", "usb",
                 e.Where(AccOut).OrderBy(AccOutAt).Select(x => $"{x.At.ToLocalTime():MM-dd} {x.UserName}: {x.Target}")),
-            Item("print-after", "근무 시간 밖 인쇄", e.Count(x => AccPrnUsb(x) && AccPrnAfter(x)), "look", "printers", null,
+            Item("print-after", "근무 시간 밖 인쇄", e.Count(x => AccPrn(x) && AccPrnAfter(x)), "look", "printers", null,
                 e.Where(x => AccPrnOut(x) && AccPrnAfter(x)).OrderBy(AccPrnAfterAt).Select(x => $"{x.At.ToLocalTime():MM-dd HH:mm} {x.UserName}: {x.Target}")),
             Item("print-bulk", "하루 100장 넘는 인쇄", prints.Where(Printed).GroupBy(UserDay).Count(BulkDay), "look", "printers", null,
                 prints.Where(Printed).GroupBy(UserDay).Where(BulkDay).Select(g => $"{g.Key.Item2:MM-dd} {g.Key.Item1}")),
