@@ -39,7 +39,7 @@ public sealed partial class PipeServer(
     private readonly PcChecks _check = pcCheck;
     private readonly ExternalBackup _external = externalBackup;
     private readonly DiskMonitor _disks = disks;
-    private readonly LogonLog _log = logons;
+    private readonly LogonLog _logons = logons;
     private CancellationToken _stopping;
 
     /// <summary>지금 처리 중인 요청을 보낸 사람 — 작업(job)의 주인으로 남는다.</summary>

@@ -30,7 +30,7 @@ public sealed partial class PipeServer : BackgroundService
         if (paid != null) return new LogonView(enabled, _company.IsAdmin, [], [], [], paid);
         // First throws if this PC's DeviceId is missing from the policy device list.
         var self = _company.Policy.Devices.First(d => d.DeviceId == _company.File.DeviceId);
-        var items = _log.Query(q.From, q.To, q.FailsOnly, self.Name, self.UserName);
+        var items = _logons.Query(q.From, q.To, q.FailsOnly, self.Name, self.UserName);
         var notes = new List<string>();
         if (all && _company.IsAdmin)
         {
@@ -108,7 +108,7 @@ public sealed partial class PipeServer : BackgroundService
         var policy = _company.Policy;
         var rules = _company.Rules;
         // A non-full backup view skips peer disk queries and the restorable list.
-        var bk = await BackupViewAsync(false, ct);
+        var backupView = await BackupViewAsync(false, ct);
         // Only assets that have a check result are counted.
         var rows = _check.Assets().Where(a => a.Check != null).Select(a => a.Check!).ToList();
         // A PC with both 위험 and 주의 items counts only as 위험, so the two counts never overlap, and
@@ -116,8 +116,8 @@ public sealed partial class PipeServer : BackgroundService
         return new PlanFacts(policy.CompanyName, _company.Usage().Plan ?? "",
             policy.Devices.Count(d => !d.Revoked), policy.Teams?.Count ?? 0, rules,
             rules.UsbAllowed?.Count ?? 0,
-            bk.IsSpaceHost && bk.SpacePath != null, _spaceClient.TrashDays,
-            bk.ExternalDisks, bk.StaleDays, bk.ExternalWarning, bk.DrillHint,
+            backupView.IsSpaceHost && backupView.SpacePath != null, _spaceClient.TrashDays,
+            backupView.ExternalDisks, backupView.StaleDays, backupView.ExternalWarning, backupView.DrillHint,
             rows.Count, rows.Count(c => c.Items.Any(i => i.Level == "위험")),
             rows.Count(c => !c.Items.Any(i => i.Level == "위험") && c.Items.Any(i => i.Level == "주의")),
             rows.Count(c => Pc(c, "bitlocker", "정상")), rows.Count(c => Pc(c, "av", "정상")), rows.Count(c => Pc(c, "update", "정상")),

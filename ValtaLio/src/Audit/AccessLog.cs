@@ -84,18 +84,18 @@ public sealed class AccessLog
                 prev = cmd.ExecuteScalar() as string ?? "";
             }
             var at = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var target2 = target.Length > MaxTarget ? target[..MaxTarget] : target;   // 저장·해시 입력이 같도록 자른다
-            var hash = HashV1(prev, at, deviceId, userName, action, target2, size);
-            using var cmd2 = c.CreateCommand();
-            cmd2.CommandText = "INSERT INTO access (at, device_id, user_name, action, target, size, hash, v) VALUES ($a, $d, $u, $x, $t, $s, $h, 1)";
-            cmd2.Parameters.AddWithValue("$a", at);
-            cmd2.Parameters.AddWithValue("$d", deviceId);
-            cmd2.Parameters.AddWithValue("$u", userName);
-            cmd2.Parameters.AddWithValue("$x", action);
-            cmd2.Parameters.AddWithValue("$t", target2);
-            cmd2.Parameters.AddWithValue("$s", size);
-            cmd2.Parameters.AddWithValue("$h", hash);
-            cmd2.ExecuteNonQuery();
+            var storedTarget = target.Length > MaxTarget ? target[..MaxTarget] : target;   // 저장·해시 입력이 같도록 자른다
+            var hash = HashV1(prev, at, deviceId, userName, action, storedTarget, size);
+            using var insert = c.CreateCommand();
+            insert.CommandText = "INSERT INTO access (at, device_id, user_name, action, target, size, hash, v) VALUES ($a, $d, $u, $x, $t, $s, $h, 1)";
+            insert.Parameters.AddWithValue("$a", at);
+            insert.Parameters.AddWithValue("$d", deviceId);
+            insert.Parameters.AddWithValue("$u", userName);
+            insert.Parameters.AddWithValue("$x", action);
+            insert.Parameters.AddWithValue("$t", storedTarget);
+            insert.Parameters.AddWithValue("$s", size);
+            insert.Parameters.AddWithValue("$h", hash);
+            insert.ExecuteNonQuery();
         }
     }
 

@@ -217,29 +217,29 @@ public sealed class HandoverWorker
             foreach (var (f, target) in items)
             {
                 // 받는 도중 끊기면 Tries 번까지 처음부터 다시 받는다.
-                (long Size, string Sha)? cr = null;
+                (long Size, string Sha)? copied = null;
                 // Cancellation, IO and HTTP errors are retried. Attempt 1 fails, wait 3 s; attempt
                 // 2 fails, wait 4 s; attempt 3 fails, recorded. Any other exception, such as
                 // UnauthorizedAccessException, fails the file at once.
                 for (var attempt = 1; ; attempt++)
                 {
-                    try { cr = await CopyAsync(job.DeviceId, f.Id, target, job.Folder); break; }
+                    try { copied = await CopyAsync(job.DeviceId, f.Id, target, job.Folder); break; }
                     catch (Exception e) when (e is OperationCanceledException or IOException or HttpRequestException)
                     {
-                        if (attempt >= Tries) { Fail(job, f.Path, f.Size, e.Message); job.Status = e.Message; cr = null; break; }
+                        if (attempt >= Tries) { Fail(job, f.Path, f.Size, e.Message); job.Status = e.Message; copied = null; break; }
                         job.Status = "받는 도중 끊겨 이어 받는 중…";
                         await Task.Delay(TimeSpan.FromSeconds(2 + attempt));
                     }
-                    catch (Exception e) { Fail(job, f.Path, f.Size, e.Message); cr = null; break; }
+                    catch (Exception e) { Fail(job, f.Path, f.Size, e.Message); copied = null; break; }
                 }
                 // A failed file is skipped and the loop goes on with the next one.
-                if (cr is null) { lock (_gate) job.FailedKeys.Add(f.ShareId + "\n" + f.Path); continue; }
+                if (copied is null) { lock (_gate) job.FailedKeys.Add(f.ShareId + "\n" + f.Path); continue; }
                 lock (_gate)
                 {
                     job.Copied++;
                     job.CopiedBytes += f.Size;
                     // Records the listed size with the hash from CopyAsync.
-                    job.Files.Add(new HandoverFile(f.Path, f.Size, cr.Value.Sha));
+                    job.Files.Add(new HandoverFile(f.Path, f.Size, copied.Value.Sha));
                     job.Status = $"{job.Copied:N0}/{job.Total:N0} 개 · {HandoverReport.Size(job.CopiedBytes)} / {HandoverReport.Size(job.TotalBytes)}";
                 }
             }

@@ -42,10 +42,10 @@ public sealed partial class VirtualPrinters : BackgroundService
                 // The job Id is the first 10 hex digits of a new GUID.
                 var stem = rawId.ToString("N")[..10];
                 // 이름은 인쇄 시작 때 잡아 둔 값을 씁니다.
-                _jobNames.TryRemove(f, out var iq);
+                _jobNames.TryRemove(f, out var captured);
                 // The name CaptureJob stored is taken out of _jobNames just above, so the port's
                 // next print starts without it; titles are then cut to 120 characters.
-                string title = iq is { Length: > 0 } ? iq : PdfTitle(to) ?? $"인쇄 {DateTime.Now:M/d HH:mm}";
+                string title = captured is { Length: > 0 } ? captured : PdfTitle(to) ?? $"인쇄 {DateTime.Now:M/d HH:mm}";
                 var sent = new Sent
                 {
                     Id = stem, DeviceId = entry.DeviceId, Printer = entry.Remote, Owner = user, File = to,
