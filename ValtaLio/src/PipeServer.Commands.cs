@@ -288,7 +288,7 @@ public sealed partial class PipeServer : BackgroundService
                 // Only membership is needed, not Windows admin rights.
                 if (company.State != CompanyState.InCompany) return Fail("먼저 회사에 참가해 주세요.");
                 var address = (req.Arg ?? "").Trim();
-                if (!address.Contains(':')) address += ":7444";
+                if (!address.Contains(':')) address += $":{AppInfo.DefaultPeerPort}";
                 return await network.AddPeerAsync(address, ct)
                     ? Data(CompanyView())
                     : Fail("그 주소의 PC 에 연결할 수 없습니다.");

@@ -1081,7 +1081,7 @@ public sealed class PeerBackup(CompanyStore company, PeerNetwork peers, ILogger<
             small = entries;
         }
         // Sorting by random numbers shuffles the list. Up to five entries are taken.
-        var picks = small.OrderBy(_ => Random.Shared.Next()).Take(5).ToList();
+        var picks = small.OrderBy(_ => Random.Shared.Next()).Take(BackupRules.DrillFiles).ToList();
         // The entry to restore is the first pick of at most 200 MiB. If none is that small it is
         // null and nothing is written.
         return new DrillPlan(row.HolderDeviceId, row.HolderName, key, picks, picks.FirstOrDefault(p => p.Size <= 200L << 20));

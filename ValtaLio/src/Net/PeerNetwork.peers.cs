@@ -98,7 +98,7 @@ public sealed partial class PeerNetwork
             // The payload is "SYVENIA1|company hash|device id|peer port" and is sent to UDP port
             // 7445.
             var hello = Encoding.UTF8.GetBytes($"SYVENIA1|{_company.CompanyHash}|{_company.File!.DeviceId}|{AppInfo.PeerPort}");
-            udp.Send(hello, hello.Length, new IPEndPoint(IPAddress.Broadcast, 7445));
+            udp.Send(hello, hello.Length, new IPEndPoint(IPAddress.Broadcast, AppInfo.DiscoveryPort));
         }
         catch (SocketException ex)
         {
@@ -115,7 +115,7 @@ public sealed partial class PeerNetwork
             // ReuseAddress is set before Bind, so the port can be shared with other sockets that
             // also set it.
             udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udp.Client.Bind(new IPEndPoint(IPAddress.Any, 7445));
+            udp.Client.Bind(new IPEndPoint(IPAddress.Any, AppInfo.DiscoveryPort));
             while (!ct.IsCancellationRequested)
             {
                 var r = await udp.ReceiveAsync(ct);
@@ -135,7 +135,7 @@ public sealed partial class PeerNetwork
         catch (OperationCanceledException) { }
         catch (SocketException ex)
         {
-            _logger.LogWarning(ex, "PC 찾기(UDP {Port})를 시작하지 못했습니다.", 7445);
+            _logger.LogWarning(ex, "PC 찾기(UDP {Port})를 시작하지 못했습니다.", AppInfo.DiscoveryPort);
         }
     }
 
