@@ -120,7 +120,7 @@ public sealed class PcChecks(CompanyStore company, PeerNetwork network) : Backgr
                 "Windows 방화벽을 켜 주세요."),
         };
         return new PcCheck(Environment.MachineName, Environment.UserName, Os(), Cpu(),
-            (long)GC.GetGCMemoryInfo().TotalAvailableMemoryBytes, drive.TotalSize, drive.AvailableFreeSpace, items, DateTimeOffset.UtcNow);
+            GC.GetGCMemoryInfo().TotalAvailableMemoryBytes, drive.TotalSize, drive.AvailableFreeSpace, items, DateTimeOffset.UtcNow);
     }
 
     private static CheckItem Item(string key, string title, bool? ok, string advice) => ok switch

@@ -38,9 +38,8 @@ public sealed partial class VirtualPrinters : BackgroundService
                 // a later pass.
                 File.Move(f, to);
                 string user = _company.Policy?.Devices.FirstOrDefault(d => d.DeviceId == entry.DeviceId)?.UserName ?? "";
-                var rawId = Guid.NewGuid();
                 // The job Id is the first 10 hex digits of a new GUID.
-                var stem = rawId.ToString("N")[..10];
+                var stem = Guid.NewGuid().ToString("N")[..10];
                 // 이름은 인쇄 시작 때 잡아 둔 값을 씁니다.
                 _jobNames.TryRemove(f, out var captured);
                 // The name CaptureJob stored is taken out of _jobNames just above, so the port's

@@ -294,8 +294,7 @@ public sealed class SpaceClient : IDisposable
         var r = await peers.HostRequestAsync(HttpMethod.Get, "/p2p/space/trash", null, ct);
         if (!r.IsSuccessStatusCode) throw new InvalidOperationException(await PeerNetwork.ErrorText(r, ct));
         // CanPurge is forced false because Purge throws on any PC but the host.
-        var v = (await r.Content.ReadFromJsonAsync<SpaceTrashView>(Syvenia.Core.Signing.Json, ct) ?? new SpaceTrashView(new(), TrashDays, false, null)) with { CanPurge = false };
-        return v;
+        return (await r.Content.ReadFromJsonAsync<SpaceTrashView>(Syvenia.Core.Signing.Json, ct) ?? new SpaceTrashView(new(), TrashDays, false, null)) with { CanPurge = false };
     }
 
     public async Task<SpaceTrashRestoreResult> TrashRestoreAsync(string id, CancellationToken ct)
