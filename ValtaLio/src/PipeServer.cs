@@ -20,7 +20,7 @@ namespace ValtaLio;
 /// <summary>명령 채널 — 전부 여기서. UI는 로컬 주문서, 회사일은 회사 PC가 준다.</summary>
 public sealed partial class PipeServer : BackgroundService
 {
-    /// <summary>⑩ 로그인 기록 — All은 관리자만, 직원에게 자기 PC 것만.</summary>
+    /// <summary>로그인 기록 — All은 관리자만, 직원에게 자기 PC 것만.</summary>
     private async Task<LogonView> LogonViewAsync(LogonQuery q, bool all, CancellationToken ct)
     {
         var enabled = _company.Rules.LogonLog;
@@ -30,7 +30,7 @@ public sealed partial class PipeServer : BackgroundService
         if (paid != null) return new LogonView(enabled, _company.IsAdmin, [], [], [], paid);
         // First throws if this PC's DeviceId is missing from the policy device list.
         var self = _company.Policy.Devices.First(d => d.DeviceId == _company.File.DeviceId);
-        var items = _log.Query(q.From, q.To, q.FailsOnly, self.Name, self.UserName);
+        var items = _logons.Query(q.From, q.To, q.FailsOnly, self.Name, self.UserName);
         var notes = new List<string>();
         if (all && _company.IsAdmin)
         {
@@ -53,7 +53,7 @@ public sealed partial class PipeServer : BackgroundService
         return new LogonView(enabled, _company.IsAdmin, rows, LogonText.Bursts(rows), notes, why);
     }
 
-    /// <summary>④ 백업 뷰 — 관리자는 회사에 들어가 있을 때 다른 PC의 디스크 상태(disk-health)도 PC별로 받는다.</summary>
+    /// <summary>백업 뷰 — 관리자는 회사에 들어가 있을 때 다른 PC의 디스크 상태(disk-health)도 PC별로 받는다.</summary>
     private async Task<BackupView> BackupViewAsync(bool full, CancellationToken ct)
     {
         List<PcDisks>? peers = null;
@@ -86,7 +86,7 @@ public sealed partial class PipeServer : BackgroundService
             _peerBack.DrillAt, _peerBack.DrillResult, _peerBack.DrillOk);
     }
 
-    /// <summary>⌘ 관리계획서 본문 — 유료 기능이 막혀 있어도 회사 이름과 사람 목록은 보여 준다.</summary>
+    /// <summary>관리계획서 본문 — 유료 기능이 막혀 있어도 회사 이름과 사람 목록은 보여 준다.</summary>
     private PlanView PlanViewNow()
     {
         var policy = _company.Policy;
@@ -108,7 +108,7 @@ public sealed partial class PipeServer : BackgroundService
         var policy = _company.Policy;
         var rules = _company.Rules;
         // A non-full backup view skips peer disk queries and the restorable list.
-        var bk = await BackupViewAsync(false, ct);
+        var backupView = await BackupViewAsync(false, ct);
         // Only assets that have a check result are counted.
         var rows = _check.Assets().Where(a => a.Check != null).Select(a => a.Check!).ToList();
         // A PC with both 위험 and 주의 items counts only as 위험, so the two counts never overlap, and
@@ -116,8 +116,8 @@ public sealed partial class PipeServer : BackgroundService
         return new PlanFacts(policy.CompanyName, _company.Usage().Plan ?? "",
             policy.Devices.Count(d => !d.Revoked), policy.Teams?.Count ?? 0, rules,
             rules.UsbAllowed?.Count ?? 0,
-            bk.IsSpaceHost && bk.SpacePath != null, _spaceClient.TrashDays,
-            bk.ExternalDisks, bk.StaleDays, bk.ExternalWarning, bk.DrillHint,
+            backupView.IsSpaceHost && backupView.SpacePath != null, _spaceClient.TrashDays,
+            backupView.ExternalDisks, backupView.StaleDays, backupView.ExternalWarning, backupView.DrillHint,
             rows.Count, rows.Count(c => c.Items.Any(i => i.Level == "위험")),
             rows.Count(c => !c.Items.Any(i => i.Level == "위험") && c.Items.Any(i => i.Level == "주의")),
             rows.Count(c => Pc(c, "bitlocker", "정상")), rows.Count(c => Pc(c, "av", "정상")), rows.Count(c => Pc(c, "update", "정상")),
