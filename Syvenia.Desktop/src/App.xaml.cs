@@ -55,17 +55,17 @@ public partial class App : System.Windows.Application
         }
 
         // 근무시간 월간 보고서 — 창 없이 그 달을 파일로 쓰고 끝
-        int mi = Array.IndexOf(e.Args, "--month-report");
+        int monthIndex = Array.IndexOf(e.Args, "--month-report");
         // The report runs only when both --month-report and --report-out have a value after them;
         // otherwise startup falls through to the normal tray app.
-        if (mi >= 0 && mi + 1 < e.Args.Length)
+        if (monthIndex >= 0 && monthIndex + 1 < e.Args.Length)
         {
-            int oi = Array.IndexOf(e.Args, "--report-out");
-            if (oi >= 0 && oi + 1 < e.Args.Length)
+            int outIndex = Array.IndexOf(e.Args, "--report-out");
+            if (outIndex >= 0 && outIndex + 1 < e.Args.Length)
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
                 base.OnStartup(e);
-                _ = WriteMonthReportAsync(e.Args[mi + 1], e.Args[oi + 1]);
+                _ = WriteMonthReportAsync(e.Args[monthIndex + 1], e.Args[outIndex + 1]);
                 return;
             }
         }

@@ -81,16 +81,16 @@ public partial class MainWindow : Window
             {
                 await spg.SelectTabAsync(scanTab);
             }
-            if (Arg("--access-filter", ref args) is { } af
+            if (Arg("--access-filter", ref args) is { } accessFilter
                 && Host.Content is AccessPage apg)
             {
-                apg.SelectFilter(af);
+                apg.SelectFilter(accessFilter);
             }
-            if (Arg("--work-tab", ref args) is { } wk
+            if (Arg("--work-tab", ref args) is { } workTab
                 && Host.Content is WorkPage wpg)
             {
                 // The --logon-fails flag alone becomes the second argument.
-                await wpg.SelectTabAsync(wk, args.Contains("--logon-fails"));
+                await wpg.SelectTabAsync(workTab, args.Contains("--logon-fails"));
             }
             if (args.Contains("--backup-drill") && Host.Content is BackupPage bp)
             {
@@ -103,9 +103,9 @@ public partial class MainWindow : Window
                 pp.SelectTab(planTab);
             }
             // Independent of --plan-tab, but still needs PlanPage to be the shown page.
-            if (args.Contains("--plan-prefill") && Host.Content is PlanPage pp2)
+            if (args.Contains("--plan-prefill") && Host.Content is PlanPage prefillPage)
             {
-                await pp2.PrefillCheckAsync();
+                await prefillPage.PrefillCheckAsync();
             }
             if (args.Contains("--scroll-bottom"))
             {

@@ -242,9 +242,9 @@ public static class SpaceEdit
         var name = Path.GetFileName(s.LocalPath);
         var dir = Path.GetDirectoryName(s.LocalPath)!;
         // For "report.docx" this checks "~$report.docx" and "~$port.docx" beside the file.
-        var lockFile = File.Exists(Path.Combine(dir, "~$" + name)) ||
+        var hasLockFile = File.Exists(Path.Combine(dir, "~$" + name)) ||
                        (name.Length > 2 && File.Exists(Path.Combine(dir, "~$" + name[2..])));
-        if (IsOpenElsewhere(s.LocalPath) || lockFile)
+        if (IsOpenElsewhere(s.LocalPath) || hasLockFile)
         {
             s.IdleChecks = 0;
             await Ipc.CallAsync("space-lock", s.SpacePath);  // 편집 중이면 잠금을 연장한다

@@ -172,16 +172,16 @@ public sealed class Watchers
         }
 
         // 점검 계획 — 기한을 하루에 한 번 안내한다.
-        Syvenia.Core.IpcResponse? po = _remindedOn != DateTime.Today
+        Syvenia.Core.IpcResponse? planRes = _remindedOn != DateTime.Today
             ? await Ipc.CallAsync("plan")
             : null;
         // The plan is queried only until the day's reminder has been shown.
-        var pv = po is { Ok: true } ? po.As<PlanView>() : null;
-        if (pv is { Notice: null, Plan: { } plan })
+        var planView = planRes is { Ok: true } ? planRes.As<PlanView>() : null;
+        if (planView is { Notice: null, Plan: { } plan })
         {
             // With a plan but no due date, the tick ends without marking the day, so the
             // access-report check is skipped too.
-            if (pv.Due is not { } due) return;
+            if (planView.Due is not { } due) return;
             _remindedOn = DateTime.Today;
             var title = due.Level switch
             {
