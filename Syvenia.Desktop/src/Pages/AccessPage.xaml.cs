@@ -227,8 +227,8 @@ public partial class AccessPage : UserControl, IPage
         var csv = new StringBuilder("시각,사람,한 일,파일,크기(바이트),파일이 있던 PC\r\n");
         // Writes every cached entry, whatever filter is selected.
         foreach (var en in _report.Entries)
-            csv.Append($"{en.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{NG(en.UserName)},{NG(AccessRow.ActionText(en.Action))},"
-                     + $"{NG(en.Target)},{en.Size},{NG(en.Owner)}\r\n");
+            csv.Append($"{en.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{CsvQuote(en.UserName)},{CsvQuote(AccessRow.ActionText(en.Action))},"
+                     + $"{CsvQuote(en.Target)},{en.Size},{CsvQuote(en.Owner)}\r\n");
         // UTF8Encoding(true) writes the BOM the summary above mentions.
         try { File.WriteAllText(dlg.FileName, csv.ToString(), new UTF8Encoding(true)); }
         catch (IOException ex) { Notice(ex.Message); }
@@ -237,7 +237,7 @@ public partial class AccessPage : UserControl, IPage
     /// <summary>
     /// Wraps a value in quotes and doubles inner quotes, so a"b becomes "a""b".
     /// </summary>
-    internal static string NG(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
+    internal static string CsvQuote(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
 
     // ----- 월간 접근기록 점검 ----------------------------------------------------
 

@@ -81,17 +81,17 @@ public partial class MessagesPage : UserControl, IPage
         _applying = false;
         NoPeople.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        // me is null when there is no peer or the peer is gone, which disables sending below.
-        var me = view.Conversations.FirstOrDefault(c => c.DeviceId == _peer);
-        PeerName.Text = me?.UserName ?? "동료나 쪽지방을 고르세요";
-        PeerState.Text = me == null ? "" :
-            me.IsRoom ? me.Name : $"{me.Name} · {(me.Online ? "연결됨" : "꺼져 있음 — 켜지면 전달됩니다")}";
-        PeerState.ToolTip = me?.IsRoom == true ? string.Join(", ", me.Members ?? new()) : null;
-        Input.IsEnabled = SendButton.IsEnabled = AttachButton.IsEnabled = ClipButton.IsEnabled = me != null;
-        NoticeCheck.Visibility = me?.IsRoom == true ? Visibility.Visible : Visibility.Collapsed;
+        // current is null when there is no peer or the peer is gone, which disables sending below.
+        var current = view.Conversations.FirstOrDefault(c => c.DeviceId == _peer);
+        PeerName.Text = current?.UserName ?? "동료나 쪽지방을 고르세요";
+        PeerState.Text = current == null ? "" :
+            current.IsRoom ? current.Name : $"{current.Name} · {(current.Online ? "연결됨" : "꺼져 있음 — 켜지면 전달됩니다")}";
+        PeerState.ToolTip = current?.IsRoom == true ? string.Join(", ", current.Members ?? new()) : null;
+        Input.IsEnabled = SendButton.IsEnabled = AttachButton.IsEnabled = ClipButton.IsEnabled = current != null;
+        NoticeCheck.Visibility = current?.IsRoom == true ? Visibility.Visible : Visibility.Collapsed;
         // Leaving a room clears the must-read box so the flag does not carry over to a one-to-one
         // chat.
-        if (me?.IsRoom != true) NoticeCheck.IsChecked = false;
+        if (current?.IsRoom != true) NoticeCheck.IsChecked = false;
 
         // 가장 최근에 건너온 필독을 짚어 둔다.
         var last = view.Thread.LastOrDefault(m => m.Notice);
@@ -376,15 +376,15 @@ public partial class MessagesPage : UserControl, IPage
     {
         if (sender is not Button b || b.Tag is not BubbleRow r || r.M.FileName == null) return;
         // The image is downloaded into the clipboard folder before being loaded.
-        var ip = await ReceiveAsync(r, ClipDir);
-        if (ip == null) return;
+        var path = await ReceiveAsync(r, ClipDir);
+        if (path == null) return;
         try
         {
             var img = new BitmapImage();
             img.BeginInit();
             // OnLoad reads the whole file during EndInit, so the file is not held open afterwards.
             img.CacheOption = BitmapCacheOption.OnLoad;
-            img.UriSource = new Uri(ip);
+            img.UriSource = new Uri(path);
             img.EndInit();
             Clipboard.SetImage(img);
             ShowError(null);

@@ -473,8 +473,8 @@ public partial class PlanPage : UserControl, IPage
             await RefreshAsync();
 
             // 막 저장한 점검 결과서를 바로 보여 준다.
-            var b = _view?.Checks.FirstOrDefault(c => c.PeriodKey == row.P.Key);
-            if (b != null) await OpenCheckReportAsync(b);
+            var check = _view?.Checks.FirstOrDefault(c => c.PeriodKey == row.P.Key);
+            if (check != null) await OpenCheckReportAsync(check);
             SelectTab("history");
         }
         finally

@@ -62,24 +62,24 @@ public sealed record PrintLogRow(AccessEntry E)
     /// Target is parsed once per row. On failure the raw Target becomes the title, and printer,
     /// pages and result stay empty, so Pages shows nothing.
     /// </summary>
-    readonly (bool ok, string title, string printer, int pages, int doc, string result) _p =
-        PrintText.TryParse(E.Target, out var title, out var printer, out var pages, out var doc, out var result)
-            ? (true, title, printer, pages, doc, result)
+    readonly (bool ok, string title, string printer, int pages, int copies, string result) _parsed =
+        PrintText.TryParse(E.Target, out var title, out var printer, out var pages, out var copies, out var result)
+            ? (true, title, printer, pages, copies, result)
             : (false, E.Target, "", 0, 0, "");
 
     public string When => E.At.ToLocalTime().ToString("M/d HH:mm");
 
-    public string Doc => _p.title;
+    public string Doc => _parsed.title;
 
-    public string Printer => _p.printer;
+    public string Printer => _parsed.printer;
 
     /// <summary>
-    /// For example, pages 3 with doc 2 gives "3쪽×2", while doc 1 gives "3쪽".
+    /// For example, pages 3 with copies 2 gives "3쪽×2", while copies 1 gives "3쪽".
     /// </summary>
-    public string Pages => !_p.ok ? ""
-        : _p.doc > 1 ? $"{_p.pages}쪽×{_p.doc}" : $"{_p.pages}쪽";
+    public string Pages => !_parsed.ok ? ""
+        : _parsed.copies > 1 ? $"{_parsed.pages}쪽×{_parsed.copies}" : $"{_parsed.pages}쪽";
 
-    public string Result => _p.result;
+    public string Result => _parsed.result;
 
     /// <summary>
     /// Unparsed rows have an empty Result and fall to the Secondary brush.

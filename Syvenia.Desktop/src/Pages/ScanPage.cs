@@ -31,7 +31,7 @@ public partial class ScanPage : UserControl, IPage
     /// OnHost; it stays null until the first successful Apply, and those handlers then return early
     /// or use fallbacks.
     /// </summary>
-    private ScanView? _v;
+    private ScanView? _view;
     /// <summary>
     /// The empty value also works as a guard: OnTab ignores Checked events while it is empty, so
     /// Apply can set IsChecked in code without re-entering itself.
@@ -55,7 +55,7 @@ public partial class ScanPage : UserControl, IPage
 
     private void Apply(ScanView v)
     {
-        _v = v;
+        _view = v;
         // host means this PC receives and there is no notice; a notice hides the inbox and trash
         // tabs even on the receiving PC.
         var host = v.IsHost && v.Notice is null;
@@ -158,7 +158,7 @@ public partial class ScanPage : UserControl, IPage
         // Clearing the selection stops ApplyList from carrying a row over from the previous tab;
         // this also raises OnSelect.
         Items.SelectedItem = null;
-        if (_v is not null) Apply(_v);
+        if (_view is not null) Apply(_view);
     }
 
     /// <summary>목록을 새로 읽고 주어진 탭을 고른다.</summary>
@@ -336,7 +336,7 @@ public partial class ScanPage : UserControl, IPage
         if (s is null) return;
         // Without a loaded view the message uses 30 days.
         var msg = s.M is null
-            ? $"‘{s.Name}’ 을(를) 휴지통으로 옮길까요?\n{_v?.TrashDays ?? 30}일 안에는 되살릴 수 있습니다."
+            ? $"‘{s.Name}’ 을(를) 휴지통으로 옮길까요?\n{_view?.TrashDays ?? 30}일 안에는 되살릴 수 있습니다."
             : $"‘{s.Name}’ 을(를) 내 목록에서 지울까요?\n받은 문서함과 이미 저장한 파일은 그대로 남습니다.";
         if (MessageBox.Show(Window.GetWindow(this), msg, "받은 문서함",
                 MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
@@ -345,7 +345,7 @@ public partial class ScanPage : UserControl, IPage
 
     private async void OnEmptyTrash(object sender, RoutedEventArgs e)
     {
-        var n = _v?.Trash.Count ?? 0;
+        var n = _view?.Trash.Count ?? 0;
         // Cancel is the default result, so pressing Enter does not empty the trash.
         if (MessageBox.Show(Window.GetWindow(this),
                 $"휴지통의 문서 {n}개를 모두 완전히 지웁니다. 비우면 되살릴 수 없습니다.\n\n"
@@ -449,17 +449,17 @@ public partial class ScanPage : UserControl, IPage
     {
         if (RulePrefix is null) return; // 화면을 짜는 중에 먼저 불린다
         // 종류를 바꾸면 기기 칸과 글머리 칸을 바꿔 보여 준다.
-        var dev = (RuleKind.SelectedItem as ComboBoxItem)?.Tag is "Prefix";
+        var isPrefix = (RuleKind.SelectedItem as ComboBoxItem)?.Tag is "Prefix";
         // The prefix box shows when the Prefix item is chosen; otherwise the device combo shows.
-        RulePrefix.Visibility = dev ? Visibility.Visible : Visibility.Collapsed;
-        RuleDevice.Visibility = dev ? Visibility.Collapsed : Visibility.Visible;
+        RulePrefix.Visibility = isPrefix ? Visibility.Visible : Visibility.Collapsed;
+        RuleDevice.Visibility = isPrefix ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private async void OnAddRule(object sender, RoutedEventArgs e)
     {
         // Rules are sent as one whole list: the current rules from the last view plus the new one
         // at the end, so it ranks last.
-        if (_v?.Setup is not { } s) return;
+        if (_view?.Setup is not { } s) return;
         var kind = (RuleKind.SelectedItem as ComboBoxItem)?.Tag is "Prefix" ? ScanRuleKind.Prefix : ScanRuleKind.Device;
         // With no device selected the match is an empty string.
         var match = kind == ScanRuleKind.Prefix ? RulePrefix.Text.Trim() : RuleDevice.SelectedValue as string ?? "";
@@ -475,7 +475,7 @@ public partial class ScanPage : UserControl, IPage
 
     private async void OnRemoveRule(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button { Tag: ScanRuleRow row } || _v?.Setup is not { } s) return;
+        if (sender is not Button { Tag: ScanRuleRow row } || _view?.Setup is not { } s) return;
         // Sends the remaining rules as the full new list.
         var rules = s.Rules.Where(r => r != row.R).ToList();
         await RunAsync((Button)sender, "scan-rules", new ScanRulesArgs(rules));
@@ -484,7 +484,7 @@ public partial class ScanPage : UserControl, IPage
     private async void OnHost(object sender, RoutedEventArgs e)
     {
         var to = HostBox.SelectedValue as string;
-        if (to is null || to == _v?.HostDevice) return; // 다시 고른 것과 같은 자리
+        if (to is null || to == _view?.HostDevice) return; // 다시 고른 것과 같은 자리
         if (MessageBox.Show(Window.GetWindow(this),
                 "받은 문서함 PC 를 바꿀까요?\n지금 PC 의 받기는 꺼지고, 새 PC 에서 복합기 기기·규칙을 다시 만들어야 합니다. 이미 받은 문서는 지금 PC 에 남습니다.",
                 "받은 문서함 PC", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;

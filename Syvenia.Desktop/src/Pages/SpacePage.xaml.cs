@@ -62,11 +62,11 @@ public partial class SpacePage : UserControl, IPage
         NoticeText.Text = notice ?? "";
         ResumeButton.Visibility = v.IsHost && !string.IsNullOrEmpty(v.Paused) ? Visibility.Visible : Visibility.Collapsed;
 
-        var files = _tab == "files";
-        SetupPane.Visibility = files && v.IsHost && !v.Enabled && string.IsNullOrEmpty(v.Notice)
+        var onFilesTab = _tab == "files";
+        SetupPane.Visibility = onFilesTab && v.IsHost && !v.Enabled && string.IsNullOrEmpty(v.Notice)
             ? Visibility.Visible : Visibility.Collapsed;
-        FilesPane.Visibility = files && v.Enabled ? Visibility.Visible : Visibility.Collapsed;
-        TrashPane.Visibility = files ? Visibility.Collapsed : Visibility.Visible;
+        FilesPane.Visibility = onFilesTab && v.Enabled ? Visibility.Visible : Visibility.Collapsed;
+        TrashPane.Visibility = onFilesTab ? Visibility.Collapsed : Visibility.Visible;
 
         // 관리자 PC 가 꺼졌거나 공간이 멈췄으면 바꾸는 단추를 잠근다.
         UploadButton.IsEnabled = MkdirButton.IsEnabled = RenameButton.IsEnabled = NameBox.IsEnabled =

@@ -67,10 +67,10 @@ public partial class UsbPage : UserControl, IPage
         // Whole minutes since the Unix epoch, appended to both signatures so rows built from v.Now
         // are rebuilt at most once a minute even when no request changed.
         var min = v.Now.ToUnixTimeSeconds() / 60;
-        var isig = string.Join("|", v.Inbox.Select(r => $"{r.Id}{r.State}{r.Sent}")) + min;
-        if (isig != _inboxSig)
+        var inboxSig = string.Join("|", v.Inbox.Select(r => $"{r.Id}{r.State}{r.Sent}")) + min;
+        if (inboxSig != _inboxSig)
         {
-            _inboxSig = isig;
+            _inboxSig = inboxSig;
             // Rows now on screen keyed by request Id, or empty on first render; ToDictionary
             // throws if an Id repeats.
             var keep = (Inbox.ItemsSource as List<UsbInboxRow>)?.ToDictionary(x => x.R.Id) ?? [];
@@ -87,11 +87,11 @@ public partial class UsbPage : UserControl, IPage
         RequestSection.Visibility = v.Blocked ? Visibility.Visible : Visibility.Collapsed;
 
         MineSection.Visibility = v.Mine.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        var msig = string.Join("|", v.Mine.Select(r => $"{r.Id}{r.State}{r.Sent}{r.Copies}"))
+        var mineSig = string.Join("|", v.Mine.Select(r => $"{r.Id}{r.State}{r.Sent}{r.Copies}"))
                  + string.Join(",", v.Drives) + min;
-        if (msig != _mineSig)
+        if (mineSig != _mineSig)
         {
-            _mineSig = msig;
+            _mineSig = mineSig;
             var keep = (Mine.ItemsSource as List<UsbMineRow>)?.ToDictionary(x => x.R.Id) ?? [];
             // A remembered drive survives only while it is still in the drive list, so pulling the
             // stick resets the choice to null.

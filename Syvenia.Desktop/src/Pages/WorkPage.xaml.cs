@@ -164,10 +164,10 @@ public partial class WorkPage : UserControl, IPage
         var active = days.Sum(d => d.ActiveMinutes);
         // Counts distinct (user, date) pairs: one person on two PCs in a day counts once, two
         // people on one day count twice.
-        var peopleCount = days.Select(d => (d.UserName, d.Date)).Distinct().Count();
+        var personDays = days.Select(d => (d.UserName, d.Date)).Distinct().Count();
         Sub.Text = days.Count == 0
             ? "PC 를 처음·마지막으로 쓴 시각과 사용한 시간입니다. 화면·키 입력 내용은 기록하지 않습니다."
-            : $"{_month:M월} · {peopleCount}일 · 사용 {WorkRow.Hm(active)} · 화면·키 입력 내용은 기록하지 않습니다.";
+            : $"{_month:M월} · {personDays}일 · 사용 {WorkRow.Hm(active)} · 화면·키 입력 내용은 기록하지 않습니다.";
         var notice = new List<string>();
         if (v.Notice is { } n) notice.Add(n);
         if (v.MissingPcs.Count > 0) notice.Add($"꺼져 있어 기록을 못 가져온 PC: {string.Join(", ", v.MissingPcs)}");
@@ -287,7 +287,7 @@ public partial class WorkPage : UserControl, IPage
             sb.Append("시각,PC,Syvenia 사용자,Windows 계정,종류,방식,결과,실패 이유,주소\r\n");
             // Sorted by time for the file, while the screen keeps the order received.
             foreach (var x in entries.OrderBy(x => x.At))
-                sb.Append($"{x.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{qr(x.PcName)},{qr(x.Owner)},{qr(x.Account)},{qr(LogonText.KindText(x.Kind))},{qr(x.Method)},{(x.Kind == "fail" ? "실패" : "성공")},{qr(x.Reason)},{qr(x.Address)}\r\n");
+                sb.Append($"{x.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{CsvQuote(x.PcName)},{CsvQuote(x.Owner)},{CsvQuote(x.Account)},{CsvQuote(LogonText.KindText(x.Kind))},{CsvQuote(x.Method)},{(x.Kind == "fail" ? "실패" : "성공")},{CsvQuote(x.Reason)},{CsvQuote(x.Address)}\r\n");
         }
         else
         {
@@ -296,7 +296,7 @@ public partial class WorkPage : UserControl, IPage
             fileName = $"Syvenia 근무시간 {_month:yyyy-MM}.csv";
             sb.Append("날짜,사람,PC,처음 사용,마지막 사용,사용(분),자리 비움(분)\r\n");
             foreach (var d in days)
-                sb.Append($"{d.Date},{qr(d.UserName)},{qr(d.PcName)},{d.First?.ToLocalTime():HH:mm},{d.Last?.ToLocalTime():HH:mm},{d.ActiveMinutes},{d.AwayMinutes}\r\n");
+                sb.Append($"{d.Date},{CsvQuote(d.UserName)},{CsvQuote(d.PcName)},{d.First?.ToLocalTime():HH:mm},{d.Last?.ToLocalTime():HH:mm},{d.ActiveMinutes},{d.AwayMinutes}\r\n");
         }
 
         var dlg = new SaveFileDialog { FileName = fileName, Filter = "CSV|*.csv" };
@@ -309,5 +309,5 @@ public partial class WorkPage : UserControl, IPage
     /// <summary>
     /// Quotes every text field and doubles inner quotes, so a"b becomes "a""b" and null becomes "".
     /// </summary>
-    internal static string qr(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
+    internal static string CsvQuote(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
 }
