@@ -230,8 +230,7 @@ public partial class MainWindow : Window
         {
             // Unread counts are only fetched when joined. Otherwise the badge keeps its last
             // value.
-            var mRes = await Ipc.CallAsync("messages");
-            var m = mRes.As<MessagesView>();
+            var m = (await Ipc.CallAsync("messages")).As<MessagesView>();
             var n = m?.TotalUnread ?? 0;
             UnreadBadge.Visibility = n > 0 ? Visibility.Visible : Visibility.Collapsed;
             UnreadCount.Text = n.ToString();

@@ -27,8 +27,7 @@ public partial class AccessPage : UserControl, IPage
         // Months run newest first from the first of this month, so index 0 is this month and index
         // 1 is last month; on the 15th, Day is 15 and index 1 is picked.
         var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-        var months = Enumerable.Range(0, 12).Select(i => new MonthRow(first.AddMonths(-i))).ToList();
-        MonthPick.ItemsSource = months;
+        MonthPick.ItemsSource = Enumerable.Range(0, 12).Select(i => new MonthRow(first.AddMonths(-i))).ToList();
         // 20일까지는 지난달을, 그 뒤로는 이번 달을 고른다.
         MonthPick.SelectedIndex = DateTime.Today.Day <= 20 ? 1 : 0;
     }

@@ -74,8 +74,7 @@ public partial class DestroyPage : UserControl, IPage
     {
         if (Confirmer.Text.Length == 0)
         {
-            var co = await Ipc.CallAsync("company");
-            if (co.As<CompanyView>()?.UserName is { } name) Confirmer.Text = name;
+            if ((await Ipc.CallAsync("company")).As<CompanyView>()?.UserName is { } name) Confirmer.Text = name;
         }
         // 파기 중인 줄이 있는 대장은 5초마다 받아 온다 — 확인 버튼이 열리는 순간을 놓치지 않게.
         bool running = _view?.Items.Any(i => i.State == "지우는 중") == true;

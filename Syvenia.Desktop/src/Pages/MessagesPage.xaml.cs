@@ -94,8 +94,7 @@ public partial class MessagesPage : UserControl, IPage
         if (current?.IsRoom != true) NoticeCheck.IsChecked = false;
 
         // 가장 최근에 건너온 필독을 짚어 둔다.
-        var last = view.Thread.LastOrDefault(m => m.Notice);
-        ShowNotice(last);
+        ShowNotice(view.Thread.LastOrDefault(m => m.Notice));
 
         Thread.ItemsSource = view.Thread.Select(m => new BubbleRow(m)).ToList();
         // Scrolls only when the message count changes, so a refresh with the same 5 messages keeps
@@ -268,8 +267,7 @@ public partial class MessagesPage : UserControl, IPage
         for (var i = 0; i < 120; i++)
         {
             await Task.Delay(500);
-            var rows = await Ipc.CallAsync("transfers", null);
-            var t = rows.As<List<TransferView>>()?.FirstOrDefault(x => x.TargetPath == target);
+            var t = (await Ipc.CallAsync("transfers", null)).As<List<TransferView>>()?.FirstOrDefault(x => x.TargetPath == target);
             if (t?.State == TransferState.Completed) return target;
             if (t?.State == TransferState.Blocked)
             {

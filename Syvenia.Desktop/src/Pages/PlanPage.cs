@@ -530,10 +530,9 @@ public partial class PlanPage : UserControl, IPage
 
     private async Task OpenCheckReportAsync(PlanCheck c)
     {
-        var dir = ReportDir;
         // The file name joins the first space-separated word of the label, the period key and the
         // check's local time to the minute.
-        var path = System.IO.Path.Combine(dir,
+        var path = System.IO.Path.Combine(ReportDir,
             $"점검 결과서 {c.Label.Split(' ')[0]} {c.PeriodKey} {c.At.ToLocalTime():yyyy-MM-dd HHmm}.html");
         // Passing the check's Id requests that check's result report; errors go to the notice
         // banner.
