@@ -403,35 +403,35 @@ public sealed class CloudFolder
         // CF_CALLBACK_TYPE_FETCH_DATA
         callbacks[0] = new CfApi.CallbackRegistration
         {
-            Type = 0,
+            Type = CfApi.FetchData,
             Callback = (nint)(delegate* unmanaged<CfApi.CallbackInfo*, byte*, void>)&OnFetchData,
         };
         // CF_CALLBACK_TYPE_CANCEL_FETCH_DATA
         callbacks[1] = new CfApi.CallbackRegistration
         {
-            Type = 2,
+            Type = CfApi.CancelFetchData,
             Callback = (nint)(delegate* unmanaged<CfApi.CallbackInfo*, byte*, void>)&OnCancelFetch,
         };
         // CF_CALLBACK_TYPE_NOTIFY_DELETE
         callbacks[2] = new CfApi.CallbackRegistration
         {
-            Type = 9,
+            Type = CfApi.NotifyDelete,
             Callback = (nint)(delegate* unmanaged<CfApi.CallbackInfo*, byte*, void>)&OnDelete,
         };
         // CF_CALLBACK_TYPE_NOTIFY_RENAME
         callbacks[3] = new CfApi.CallbackRegistration
         {
-            Type = 11,
+            Type = CfApi.NotifyRename,
             Callback = (nint)(delegate* unmanaged<CfApi.CallbackInfo*, byte*, void>)&OnRename,
         };
         // CF_CALLBACK_TYPE_NOTIFY_DELETE_COMPLETION
         callbacks[4] = new CfApi.CallbackRegistration
         {
-            Type = 10,
+            Type = CfApi.NotifyDeleteCompletion,
             Callback = (nint)(delegate* unmanaged<CfApi.CallbackInfo*, byte*, void>)&OnDeleteCompletion,
         };
         // 목록의 끝
-        callbacks[5] = new CfApi.CallbackRegistration { Type = -1, Callback = IntPtr.Zero };
+        callbacks[5] = new CfApi.CallbackRegistration { Type = CfApi.CallbackNone, Callback = IntPtr.Zero };
 
         // 4 = CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH
         Marshal.ThrowExceptionForHR(CfApi.CfConnectSyncRoot(RootPath, callbacks, IntPtr.Zero, 4, out _connection));
@@ -665,7 +665,7 @@ public sealed class CloudFolder
             _online = tree.Online && tree.Notice == null;
 
             // CF_SYNC_PROVIDER_STATUS_IDLE / CF_SYNC_PROVIDER_STATUS_CONNECTIVITY_LOST
-            CfApi.CfUpdateSyncProviderStatus(_connection, _online ? 1u : 64u);
+            CfApi.CfUpdateSyncProviderStatus(_connection, _online ? CfApi.ProviderIdle : CfApi.ProviderConnectivityLost);
 
             if (!_online)
             {
@@ -760,10 +760,10 @@ public sealed class CloudFolder
 
             // A result of -1 counts as not a placeholder.
             var state = CfApi.CfGetPlaceholderStateFromAttributeTag(f.FileAttributes, f.Reserved0);
-            var isPlaceholder = state != -1 && (state & 1) != 0;     // CF_PLACEHOLDER_STATE_PLACEHOLDER
+            var isPlaceholder = state != -1 && (state & CfApi.StatePlaceholder) != 0;     // CF_PLACEHOLDER_STATE_PLACEHOLDER
 
             // CF_PLACEHOLDER_STATE_PARTIAL 또는 FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS
-            var partial = isPlaceholder && ((state & 0x10) != 0 || (f.FileAttributes & 0x400000u) != 0);
+            var partial = isPlaceholder && ((state & CfApi.StatePartial) != 0 || (f.FileAttributes & CfApi.AttrRecallOnDataAccess) != 0);
             var inSync = isPlaceholder && CfApi.InSync(full);
 
             list.Add(new Local(rel, full, isDir, isPlaceholder, inSync, partial, f.FileAttributes,
@@ -970,7 +970,7 @@ public sealed class CloudFolder
 
             // The handle stays open through the upload and is then used to mark the file in sync
             // or convert it.
-            using (var handle = CfApi.Open(item.Full, 262272u))
+            using (var handle = CfApi.Open(item.Full, CfApi.ReadAttributes | CfApi.WriteDac))
             {
                 // Sends the local path, the relative path and the last known version. The reply
                 // carries the path the server actually saved to, its new version and a conflict
@@ -1064,7 +1064,7 @@ public sealed class CloudFolder
         {
             // Only IOException is caught, which includes the one Check throws on a failing
             // HRESULT; other exceptions reach the handler in TickAsync.
-            using var handle = CfApi.Open(full, 262272u);
+            using var handle = CfApi.Open(full, CfApi.ReadAttributes | CfApi.WriteDac);
             Check(CfApi.CfSetInSyncState(handle, 1, 0, IntPtr.Zero), full);
         }
         catch (IOException ex)
@@ -1147,7 +1147,7 @@ public sealed class CloudFolder
     {
         // The conversion marks the file in sync and stores the relative path as its identity, the
         // same form CreatePlaceholder uses.
-        using var handle = CfApi.Open(full, 262272u);
+        using var handle = CfApi.Open(full, CfApi.ReadAttributes | CfApi.WriteDac);
         Convert(handle, rel, full);
     }
 
@@ -1157,7 +1157,7 @@ public sealed class CloudFolder
         fixed (byte* id = identity)
         {
             // 1 = CF_CONVERT_FLAG_MARK_IN_SYNC
-            Check(CfApi.CfConvertToPlaceholder(handle, id, identity.Length, 1, IntPtr.Zero, IntPtr.Zero), full);
+            Check(CfApi.CfConvertToPlaceholder(handle, id, identity.Length, CfApi.ConvertFlagMarkInSync, IntPtr.Zero, IntPtr.Zero), full);
         }
     }
 
@@ -1175,7 +1175,7 @@ public sealed class CloudFolder
     private void Pinning(Local e)
     {
         // FILE_ATTRIBUTE_UNPINNED: 받은 내용을 비웁니다.
-        if ((e.Attributes & 0x100000u) != 0 && !e.Partial)
+        if ((e.Attributes & CfApi.AttrUnpinned) != 0 && !e.Partial)
         {
             // Runs off the pass so dehydration does not hold the gate, and errors only reach the
             // log. The unpinned test comes first, so an item carrying both attributes is
@@ -1184,7 +1184,7 @@ public sealed class CloudFolder
             {
                 try
                 {
-                    using var handle = CfApi.Open(e.Full, 262528u);
+                    using var handle = CfApi.Open(e.Full, CfApi.ReadAttributes | CfApi.WriteAttributes | CfApi.WriteDac);
                     Check(CfApi.CfDehydratePlaceholder(handle, 0, -1, 0, IntPtr.Zero), e.Full);
                 }
                 catch (IOException ex)
@@ -1196,7 +1196,7 @@ public sealed class CloudFolder
         }
 
         // FILE_ATTRIBUTE_PINNED: 미리 받아 둡니다.
-        if ((e.Attributes & 0x80000u) != 0 && e.Partial)
+        if ((e.Attributes & CfApi.AttrPinned) != 0 && e.Partial)
         {
             // Hydrating raises OnFetchData for the missing data, which goes through HydrateAsync
             // like an ordinary open.
@@ -1204,7 +1204,7 @@ public sealed class CloudFolder
             {
                 try
                 {
-                    using var handle = CfApi.Open(e.Full, 262272u);
+                    using var handle = CfApi.Open(e.Full, CfApi.ReadAttributes | CfApi.WriteDac);
                     Check(CfApi.CfHydratePlaceholder(handle, 0, -1, 0, IntPtr.Zero), e.Full);
                 }
                 catch (IOException ex)
@@ -1343,7 +1343,7 @@ public sealed class CloudFolder
                     FileIdentity = (nint)id,
                     FileIdentityLength = identity.Length,
                     // MARK_IN_SYNC, 폴더는 DISABLE_ON_DEMAND_POPULATION 도
-                    Flags = 2 | (t.IsFolder ? 1 : 0),
+                    Flags = CfApi.CreateFlagMarkInSync | (t.IsFolder ? CfApi.CreateFlagDisableOnDemandPopulation : 0),
                 };
 
                 // Both the call result and the per-item Result must succeed before Known takes the
@@ -1372,21 +1372,21 @@ public sealed class CloudFolder
         {
             // Updating with the dehydrate flag drops the stale local content, so the next open
             // fetches the new version.
-            using var handle = CfApi.Open(l.Full, 262528u);
+            using var handle = CfApi.Open(l.Full, CfApi.ReadAttributes | CfApi.WriteAttributes | CfApi.WriteDac);
             var meta = Meta(t);
             var identity = Identity(t.Path);
 
             fixed (byte* id = identity)
             {
                 // 6 = CF_UPDATE_FLAG_MARK_IN_SYNC | CF_UPDATE_FLAG_DEHYDRATE
-                Check(CfApi.CfUpdatePlaceholder(handle, &meta, id, identity.Length, IntPtr.Zero, 0, 6,
+                Check(CfApi.CfUpdatePlaceholder(handle, &meta, id, identity.Length, IntPtr.Zero, 0, CfApi.UpdateFlagMarkInSync | CfApi.UpdateFlagDehydrate,
                     IntPtr.Zero, IntPtr.Zero), l.Full);
             }
 
             _state.Known[t.Path] = t.Version;
 
             // 고정된 파일은 새 내용을 다시 받아 둡니다.
-            if ((l.Attributes & 0x80000u) != 0)
+            if ((l.Attributes & CfApi.AttrPinned) != 0)
             {
                 // l still shows the state from before the update, so with { Partial = true } makes
                 // Pinning take its hydrate branch for a pinned file.
@@ -1420,7 +1420,7 @@ public sealed class CloudFolder
             TransferKey = r.TransferKey,
             RequestKey = r.RequestKey,
         };
-        var param = new CfApi.OperationParameters { ParamSize = 16, CompletionStatus = status };
+        var param = new CfApi.OperationParameters { ParamSize = CfApi.SizeAck, CompletionStatus = status };
         CfApi.CfExecute(&op, &param);
     }
 
@@ -1430,7 +1430,7 @@ public sealed class CloudFolder
         var op = new CfApi.OperationInfo
         {
             StructSize = sizeof(CfApi.OperationInfo),
-            Type = 0,
+            Type = CfApi.OpTransferData,
             ConnectionKey = r.Connection,
             TransferKey = r.TransferKey,
             RequestKey = r.RequestKey,
@@ -1439,7 +1439,7 @@ public sealed class CloudFolder
         // which passes a null buffer and a failure status for the requested range.
         var param = new CfApi.OperationParameters
         {
-            ParamSize = 40,
+            ParamSize = CfApi.SizeTransferData,
             CompletionStatus = status,
             Buffer = (nint)buffer,
             Offset = offset,
