@@ -302,7 +302,7 @@ public static class AccessMonthReport
         // Burst detection is delegated to LogonText.Bursts; the window in the text comes from
         // LogonText.BurstWindow.
         var bursts = LogonText.Bursts(items);
-        sb.Append($"<p><b>연속 로그인 실패</b> {bursts.Count}건 <span class=none>— 같은 PC 에서 {LogonText.BurstWindow.TotalMinutes:0}분 안에 {5}번 이상</span></p>");
+        sb.Append($"<p><b>연속 로그인 실패</b> {bursts.Count}건 <span class=none>— 같은 PC 에서 {LogonText.BurstWindow.TotalMinutes:0}분 안에 {LogonText.BurstCount}번 이상</span></p>");
         if (bursts.Count > 0)
         {
             sb.Append("<table><tr><th>때</th><th>PC</th><th>계정</th><th>실패 수</th></tr>");

@@ -294,7 +294,7 @@ public partial class CompanyPage : UserControl, IPage
             ? string.Join("  /  ", inv.Addresses)
             : "이 PC 의 IP 주소";
         // A port suffix is added only for ports other than 7444.
-        if (inv.Port != 7444) InviteAddress.Text += $" (포트 {inv.Port})";
+        if (inv.Port != AppInfo.DefaultPeerPort) InviteAddress.Text += $" (포트 {inv.Port})";
         InviteResult.Visibility = Visibility.Visible;
     }
 
