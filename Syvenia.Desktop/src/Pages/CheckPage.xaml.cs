@@ -14,7 +14,7 @@ using Syvenia.Core;
 namespace Syvenia.Desktop.Pages;
 
 /// <summary>
-/// A0ED - 점검 목록 한 줄. 바뀌는 문구는 여기서 미리 만들어 둔다
+/// 점검 목록 한 줄. 바뀌는 문구는 여기서 미리 만들어 둔다
 /// </summary>
 public sealed record CheckRow(CheckItem I)
 {
@@ -32,7 +32,7 @@ public sealed record CheckRow(CheckItem I)
 }
 
 /// <summary>
-/// A0EF - 자산 표 한 줄. 마지막 결과를 화면에 보기 좋게 풀어 놓는다
+/// 자산 표 한 줄. 마지막 결과를 화면에 보기 좋게 풀어 놓는다
 /// </summary>
 public sealed record AssetLine(AssetRow A)
 {
@@ -76,13 +76,13 @@ public sealed record AssetLine(AssetRow A)
     public System.Windows.Media.Brush CheckFore =>
         HealthColor.Fore(Count("위험") > 0 ? "위험" : Count("주의") > 0 ? "주의" : C == null ? "확인 안 됨" : "정상");
 
-    /// <summary>W4D3 - 바로 볼 문제 한 줄, 위험 먼저</summary>
+    /// <summary>바로 볼 문제 한 줄, 위험 먼저</summary>
     public string IssueShort => string.Join(", ", (C?.Items
         .Where(i => i.Level is "위험" or "주의")
         .OrderByDescending(i => HealthColor.Rank(i.Level))
         .Select(i => i.Title.Split('(')[0])) ?? []);
 
-    /// <summary>W4D3 - 마우스를 올리면 보이는 전체 목록</summary>
+    /// <summary>마우스를 올리면 보이는 전체 목록</summary>
     public string? Issues
     {
         get
@@ -105,7 +105,7 @@ public sealed record AssetLine(AssetRow A)
 }
 
 /// <summary>
-/// A0ED - PC 점검과 자산 대장
+/// PC 점검과 자산 대장
 /// </summary>
 public partial class CheckPage : UserControl, IPage
 {

@@ -10,7 +10,7 @@ using Syvenia.Core;
 namespace Syvenia.Desktop.Pages;
 
 /// <summary>
-/// A0ED - 기기 목록 한 줄을 화면에 보여 줄 수 있는 모양으로 바꾼 것
+/// 기기 목록 한 줄을 화면에 보여 줄 수 있는 모양으로 바꾼 것
 /// </summary>
 public sealed record PeerRow(PeerView P, bool CanRevoke)
 {
