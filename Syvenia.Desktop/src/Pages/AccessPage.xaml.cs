@@ -27,8 +27,7 @@ public partial class AccessPage : UserControl, IPage
         // Months run newest first from the first of this month, so index 0 is this month and index
         // 1 is last month; on the 15th, Day is 15 and index 1 is picked.
         var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-        var months = Enumerable.Range(0, 12).Select(i => new MonthRow(first.AddMonths(-i))).ToList();
-        MonthPick.ItemsSource = months;
+        MonthPick.ItemsSource = Enumerable.Range(0, 12).Select(i => new MonthRow(first.AddMonths(-i))).ToList();
         // 20일까지는 지난달을, 그 뒤로는 이번 달을 고른다.
         MonthPick.SelectedIndex = DateTime.Today.Day <= 20 ? 1 : 0;
     }
@@ -227,8 +226,8 @@ public partial class AccessPage : UserControl, IPage
         var csv = new StringBuilder("시각,사람,한 일,파일,크기(바이트),파일이 있던 PC\r\n");
         // Writes every cached entry, whatever filter is selected.
         foreach (var en in _report.Entries)
-            csv.Append($"{en.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{NG(en.UserName)},{NG(AccessRow.ActionText(en.Action))},"
-                     + $"{NG(en.Target)},{en.Size},{NG(en.Owner)}\r\n");
+            csv.Append($"{en.At.ToLocalTime():yyyy-MM-dd HH:mm:ss},{CsvQuote(en.UserName)},{CsvQuote(AccessRow.ActionText(en.Action))},"
+                     + $"{CsvQuote(en.Target)},{en.Size},{CsvQuote(en.Owner)}\r\n");
         // UTF8Encoding(true) writes the BOM the summary above mentions.
         try { File.WriteAllText(dlg.FileName, csv.ToString(), new UTF8Encoding(true)); }
         catch (IOException ex) { Notice(ex.Message); }
@@ -237,7 +236,7 @@ public partial class AccessPage : UserControl, IPage
     /// <summary>
     /// Wraps a value in quotes and doubles inner quotes, so a"b becomes "a""b".
     /// </summary>
-    internal static string NG(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
+    internal static string CsvQuote(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
 
     // ----- 월간 접근기록 점검 ----------------------------------------------------
 
