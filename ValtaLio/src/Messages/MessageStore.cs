@@ -300,8 +300,7 @@ public sealed class MessageStore
         // For room messages the reply target is the member who sent the message, and for direct
         // messages it is the peer itself.
         var done = Query(db, "SELECT id, peer, outgoing, text, file_name, file_size, file_token, sent_at, read_at, delivered, sender, notice, nudged_at FROM messages WHERE peer = $p AND outgoing = 0 AND read_at IS NULL", ("$p", peer)).Select(m => (Sender: m.Sender ?? m.Peer, Id: m.Id)).ToList();
-        if (done.Count > 0)
-            foreach (var d in done) Exec(db, "UPDATE messages SET read_at = $r WHERE id = $i AND peer = $p AND outgoing = 0 AND read_at IS NULL", ("$r", Now()), ("$i", d.Id), ("$p", peer));
+        foreach (var d in done) Exec(db, "UPDATE messages SET read_at = $r WHERE id = $i AND peer = $p AND outgoing = 0 AND read_at IS NULL", ("$r", Now()), ("$i", d.Id), ("$p", peer));
         return done;
     }
 
