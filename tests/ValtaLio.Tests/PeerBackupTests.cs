@@ -18,6 +18,24 @@ public sealed class PeerBackupTests
     [Fact]
     public void DamagedLegacySecretIsKeptUnchanged() => Assert.Equal("손상된 값!", Protect.Upgrade("손상된 값!"));
 
+    // A held copy with its last chunk dropped, two chunks swapped or cut inside a length field fails, not a shorter file.
+    [Fact]
+    public async Task CutOrReorderedBackupFailsToDecrypt()
+    {
+        var key = new byte[32];
+        var data = new byte[(2 << 20) + 10];
+        new Random(1).NextBytes(data);
+        var sealedBytes = await BackupCrypto.EncryptBytesAsync(data, key, default);
+        Assert.Equal(data, await BackupCrypto.DecryptBytesAsync(new MemoryStream(sealedBytes), key, default));
+        const int chunk = 4 + 12 + 16 + (1 << 20);
+        var head = sealedBytes.Length - 2 * chunk - (4 + 12 + 16 + 10);
+        var swapped = sealedBytes[..head].Concat(sealedBytes[(head + chunk)..(head + 2 * chunk)])
+            .Concat(sealedBytes[head..(head + chunk)]).Concat(sealedBytes[(head + 2 * chunk)..]).ToArray();
+        foreach (var bad in new[] { sealedBytes[..(head + 2 * chunk)], sealedBytes[..(head + 2 * chunk + 2)], swapped })
+            await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(
+                () => BackupCrypto.DecryptBytesAsync(new MemoryStream(bad), key, default));
+    }
+
     [Fact]
     public async Task FolderBackedUpToOtherPcAndRestored()
     {

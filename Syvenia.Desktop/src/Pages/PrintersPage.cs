@@ -225,10 +225,11 @@ public partial class PrintersPage : UserControl, IPage
     async void OnCancel(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: JobRow row }) return;
-        // The page refreshes even when the cancel fails, so the job list shows the server's state.
+        // The page refreshes even when the cancel fails, so the job list shows the server's state;
+        // the error is shown after it, so the refresh does not hide it.
         var res = await Ipc.CallAsync("cancel-print", row.J.Id);
-        if (!res.Ok) Notice(res.Error);
         await RefreshAsync();
+        if (!res.Ok) Notice(res.Error);
     }
 
     async void OnClear(object sender, RoutedEventArgs e)
@@ -246,8 +247,9 @@ public partial class PrintersPage : UserControl, IPage
 
         var res = await Ipc.CallAsync("clear-print-queue",
             new ClearQueueArgs(row.Name, go == MessageBoxResult.Yes));
-        // On success, the "message" property of the reply data is shown.
-        Notice(res.Ok ? res.Data?.GetProperty("message").GetString() : res.Error);
+        // On success, the "message" property of the reply data is shown, after the refresh so that
+        // the refreshed view's notice does not replace it.
         await RefreshAsync();
+        Notice(res.Ok ? res.Data?.GetProperty("message").GetString() : res.Error);
     }
 }

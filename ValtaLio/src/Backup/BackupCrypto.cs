@@ -1,9 +1,12 @@
 /*
  * Seals a byte stream with AES-GCM in chunks of up to 1 MiB and reverses it. The output is the
- * four-byte magic, then for each chunk a four-byte plaintext length, a fresh random 12-byte nonce,
- * the 16-byte tag and a ciphertext as long as the plaintext. EncryptAsync and DecryptAsync share
- * this layout, and both use ReadFullAsync to fill buffers across short reads. The byte-array
- * helpers only wrap them over MemoryStreams.
+ * four-byte magic and a random eight-byte stream id, then for each chunk a four-byte plaintext
+ * length, a fresh random 12-byte nonce, the 16-byte tag and a ciphertext as long as the plaintext.
+ * Each chunk's tag also covers the stream id, its index and whether it is the last (shorter than
+ * 1 MiB, possibly empty), so dropped, reordered or spliced chunks fail to decrypt. Streams with the
+ * older magic, which has no stream id and no such binding, are still read. EncryptAsync and
+ * DecryptAsync share this layout, and both use ReadFullAsync to fill buffers across short reads.
+ * The byte-array helpers only wrap them over MemoryStreams.
  */
 using System.Security.Cryptography;
 
@@ -16,7 +19,8 @@ namespace ValtaLio.Backup;
 /// </summary>
 public static class BackupCrypto
 {
-    static readonly byte[] Magic = "LDB1"u8.ToArray();
+    static readonly byte[] Magic = "LDB2"u8.ToArray();
+    static readonly byte[] LegacyMagic = "LDB1"u8.ToArray();
     const int Chunk = 1 << 20;
 
     /// <summary>평문(src) → 암호문(dst). 평문을 다 읽으면 종료한다.</summary>
@@ -25,6 +29,9 @@ public static class BackupCrypto
         // The tag size given here must match the 16-byte tag buffers used in both directions.
         using var gcm = new AesGcm(key, 16);
         await dst.WriteAsync(Magic, ct);
+        var id = RandomNumberGenerator.GetBytes(8);
+        await dst.WriteAsync(id, ct);
+        long index = 0;
         var plain = new byte[Chunk];
         var cipher = new byte[Chunk];
         var nonce = new byte[12];
@@ -33,14 +40,13 @@ public static class BackupCrypto
         do
         {
             // A full 1 MiB read means more may follow, and a short read is the last chunk. For
-            // input that is an exact multiple of 1 MiB, one extra pass reads 0 and breaks, so no
-            // empty chunk is written. Empty input yields only the magic.
+            // input that is an exact multiple of 1 MiB, one extra pass reads 0 and writes an empty
+            // last chunk, so the end is always marked. Empty input yields only that empty chunk.
             n = await ReadFullAsync(src, plain, ct);
-            if (n == 0) break;
             // Each chunk gets its own random nonce, stored beside it so decryption can pass the
             // same one back.
             RandomNumberGenerator.Fill(nonce);
-            gcm.Encrypt(nonce, plain.AsSpan(0, n), cipher.AsSpan(0, n), tag);
+            gcm.Encrypt(nonce, plain.AsSpan(0, n), cipher.AsSpan(0, n), tag, Bound(id, index++, n < Chunk));
             await dst.WriteAsync(BitConverter.GetBytes(n), ct);           // 이 조각의 평문 길이
             await dst.WriteAsync(nonce, ct);
             await dst.WriteAsync(tag, ct);
@@ -55,30 +61,45 @@ public static class BackupCrypto
         var head = new byte[4];
         // A stream shorter than four bytes, or with a different header, is rejected before any
         // chunk is read.
-        if (await ReadFullAsync(src, head, ct) != 4 || !head.AsSpan().SequenceEqual(Magic))
+        if (await ReadFullAsync(src, head, ct) != 4 || !head.AsSpan().SequenceEqual(Magic) && !head.AsSpan().SequenceEqual(LegacyMagic))
             throw new CryptographicException("백업 형식이 아닙니다.");
+        var bound = head.AsSpan().SequenceEqual(Magic);
+        var id = new byte[8];
+        if (bound && await ReadFullAsync(src, id, ct) != 8) throw new CryptographicException("백업 조각이 잘렸습니다.");
+        long index = 0;
+        var last = false;
+        int got;
         var len = new byte[4];
         var nonce = new byte[12];
         var tag = new byte[16];
         var cipher = new byte[Chunk];
         var plain = new byte[Chunk];
-        // The loop ends when fewer than four length bytes remain, which is how the end after the
-        // last chunk is detected.
-        while (await ReadFullAsync(src, len, ct) == 4)
+        // The loop ends after the chunk marked last, or, in the older form, when no length bytes
+        // remain. A stream that ends inside a length field is cut.
+        while (!last && (got = await ReadFullAsync(src, len, ct)) > 0)
         {
+            if (got != 4) throw new CryptographicException("백업 조각이 잘렸습니다.");
             var n = BitConverter.ToInt32(len);
-            // A length outside 1..Chunk could not come from EncryptAsync and would overrun the
-            // buffers, so it is rejected before reading further.
-            if (n <= 0 || n > Chunk) throw new CryptographicException("백업 조각이 손상되었습니다.");
+            // A length outside 1..Chunk (0..Chunk for the last chunk of the bound form) could not
+            // come from EncryptAsync and would overrun the buffers, so it is rejected before
+            // reading further.
+            if (n < (bound ? 0 : 1) || n > Chunk) throw new CryptographicException("백업 조각이 손상되었습니다.");
             if (await ReadFullAsync(src, nonce, ct) != 12 || await ReadFullAsync(src, tag, ct) != 16
                 || await ReadFullAsync(src, cipher.AsMemory(0, n), ct) != n)
                 throw new CryptographicException("백업 조각이 잘렸습니다.");
-            gcm.Decrypt(nonce, cipher.AsSpan(0, n), tag, plain.AsSpan(0, n));   // 변조되면 AuthenticationTagException
+            last = bound && n < Chunk;
+            gcm.Decrypt(nonce, cipher.AsSpan(0, n), tag, plain.AsSpan(0, n), bound ? Bound(id, index++, last) : null);   // 변조되면 AuthenticationTagException
             // Each chunk is written only after its tag checks, so dst may already hold earlier
             // chunks when a later one throws.
             await dst.WriteAsync(plain.AsMemory(0, n), ct);
         }
+        // Without its last chunk, the bound form was cut at a chunk boundary.
+        if (bound && !last) throw new CryptographicException("백업 조각이 잘렸습니다.");
     }
+
+    /// <summary>조각 태그가 함께 덮는 값: 스트림 id, 조각 순번, 마지막 조각 여부.</summary>
+    static byte[] Bound(byte[] id, long index, bool last) =>
+        [.. id, .. BitConverter.GetBytes(index), (byte)(last ? 1 : 0)];
 
     /// <summary>메모리 안의 바이트 배열을 암호화한다.</summary>
     public static async Task<byte[]> EncryptBytesAsync(byte[] data, byte[] key, CancellationToken ct)
